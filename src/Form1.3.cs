@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Windows.Forms;
-using CGSoft.BD;
+using BraleZo.BD;
 using System.Linq;
-using CGSoft.VerifUnSeulProc;
+using BraleZo.VerifUnSeulProc;
 
 namespace Transfert_habitat
 {

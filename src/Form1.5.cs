@@ -3,8 +3,8 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.Windows.Forms;
-using CGSoft.BD;
-using CGSoft.RecupErreur;
+using BraleZo.BD;
+using BraleZo.RecupErreur;
 
 namespace Transfert_habitat {
     public partial class Form1 : Form {

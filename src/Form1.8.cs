@@ -1,12 +1,12 @@
-using CGSoft.BD;
+using BraleZo.BD;
 using System;
 using System.Data;
-using CGSoft.VerifUnSeulProc;
+using BraleZo.VerifUnSeulProc;
 using System.IO;
 using System.Configuration;
 using System.Data.SqlClient;
 using System.Security.Cryptography;
-using CGSoft.RecupErreur;
+using BraleZo.RecupErreur;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.Linq;

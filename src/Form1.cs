@@ -118,12 +118,12 @@ namespace Transfert_habitat
                     SqlConnectionStringBuilder sb2 = new SqlConnectionStringBuilder();
                     sb2.UserID = "clients";
                     sb2.Password = "PASSWORD_PLACEHOLDER";
-                    sb2.InitialCatalog = FormFichierConfiguration.mibenix_Bdd_Catalogue;
-                    sb2.DataSource = FormFichierConfiguration.mibenix_Bdd_Serveur + "\\" + FormFichierConfiguration.mibenix_Bdd_Instance;
+                    sb2.InitialCatalog = FormFichierConfiguration.orsa_Bdd_Catalogue;
+                    sb2.DataSource = FormFichierConfiguration.orsa_Bdd_Serveur + "\\" + FormFichierConfiguration.orsa_Bdd_Instance;
                     sbMibenix = sb2;
 
-                    Mibenix_num_cli = FormFichierConfiguration.mibenix_num_cli;
-                    Mibenix_num_fourn = FormFichierConfiguration.mibenix_num_fourn;
+                    Mibenix_num_cli = FormFichierConfiguration.orsa_num_cli;
+                    Mibenix_num_fourn = FormFichierConfiguration.orsa_num_fourn;
 
                     int iTimer = FormFichierConfiguration.Timer_periode;//Timer en minutes
                     numericUpDown_timer.Value = iTimer;
@@ -382,7 +382,7 @@ namespace Transfert_habitat
 
                     // The destination agency is concatenated into the SQL text, not passed as a
                     // parameter; it comes from the configuration and is expected to be numeric.
-                    using (SqlDataAdapter da_dernier = new SqlDataAdapter(" SELECT max(jtd_date) as date from journal_transfert_donnees where jtd_agence_dest=" + FormFichierConfiguration.mibenix_num_cli, sqlConnexion_Mibenix))
+                    using (SqlDataAdapter da_dernier = new SqlDataAdapter(" SELECT max(jtd_date) as date from journal_transfert_donnees where jtd_agence_dest=" + FormFichierConfiguration.orsa_num_cli, sqlConnexion_Mibenix))
                     {
                         DataTable dt_dernier = new DataTable();
                         da_dernier.Fill(dt_dernier);
