@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -18,6 +19,41 @@ namespace Transfert_habitat.Tests
             Directory.CreateDirectory(dossier);
             Directory.SetCurrentDirectory(dossier);
             return dossier;
+        }
+
+        /// <summary>
+        /// Form1 lancée comme par Program, dans le dossier de travail courant : la configuration
+        /// s'ouvre au chargement (et se ferme seule quand le fichier existe)
+        /// </summary>
+        public static Form1 DemarrerForm1()
+        {
+            Form1 form = new Form1();
+            Dialogues.Mener(() => form.Show());
+            return form;
+        }
+
+        /// <summary>
+        /// Laisse passer les messages de fenêtre jusqu'à ce que la condition soit remplie (10 s au plus)
+        /// </summary>
+        public static bool Attendre(Func<bool> condition)
+        {
+            DateTime limite = DateTime.Now.AddSeconds(10);
+            while (!condition() && DateTime.Now < limite)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            return condition();
+        }
+
+        public static object Champ(object objet, string nom)
+        {
+            return objet.GetType().GetField(nom, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(objet);
+        }
+
+        public static object Appeler(object objet, string methode, params object[] arguments)
+        {
+            return objet.GetType().GetMethod(methode, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(objet, arguments);
         }
 
         public static T Controle<T>(Control parent, string nom) where T : Control
