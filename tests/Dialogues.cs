@@ -6,11 +6,12 @@ namespace Transfert_habitat.Tests
 {
     /// <summary>
     /// Mène les fenêtres modales (boîtes de message, dialogues) qui s'ouvrent pendant une action :
-    /// chacune est confiée à la main qui la traite, sinon elle est fermée ; leurs titres sont rendus
+    /// chacune est confiée à la main qui la traite, une boîte de message reçoit la réponse donnée,
+    /// les autres sont fermées ; leurs titres sont rendus
     /// </summary>
     static class Dialogues
     {
-        public static List<string> Mener(Action action, Action<Form> main = null)
+        public static List<string> Mener(Action action, Action<Form> main = null, DialogResult reponse = DialogResult.None)
         {
             List<string> titres = new List<string>();
             HashSet<Form> vues = new HashSet<Form>();
@@ -27,9 +28,11 @@ namespace Transfert_habitat.Tests
                             continue;
                         vues.Add(f);
                         titres.Add(f.Text);
-                        if (main != null && !(f.GetType().Namespace ?? "").StartsWith("System"))
-                            main(f);
-                        if (!f.IsDisposed && f.Visible)
+                        if (!(f.GetType().Namespace ?? "").StartsWith("System"))
+                            main?.Invoke(f);
+                        else
+                            f.DialogResult = reponse;
+                        if (!f.IsDisposed && f.Visible && f.DialogResult == DialogResult.None)
                             f.Close();
                     }
                 };

@@ -22,6 +22,21 @@ namespace Transfert_habitat.Tests
         }
 
         /// <summary>
+        /// Écrit dans le dossier de travail la configuration qui mène au remplaçant de SQL Server
+        /// </summary>
+        public static void ConfigurerHabitat(string catalogue)
+        {
+            FormFichierConfiguration.Bdd_Serveur = "127.0.0.1";
+            FormFichierConfiguration.Bdd_Instance = ServeurSql.Instance;
+            FormFichierConfiguration.Bdd_Catalogue = catalogue;
+            FormFichierConfiguration.orsa_Bdd_Serveur = "127.0.0.1";
+            FormFichierConfiguration.orsa_Bdd_Instance = ServeurSql.Instance;
+            FormFichierConfiguration.orsa_Bdd_Catalogue = catalogue;
+            using (FormFichierConfiguration form = new FormFichierConfiguration(true))
+                form.Creer_fichier_configuration();
+        }
+
+        /// <summary>
         /// Form1 lancée comme par Program, dans le dossier de travail courant : la configuration
         /// s'ouvre au chargement (et se ferme seule quand le fichier existe)
         /// </summary>

@@ -1,0 +1,111 @@
+using System;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Transfert_habitat.Tests
+{
+    /// <summary>
+    /// Les sites distants et les tests de connexion, sur le remplaçant de SQL Server
+    /// </summary>
+    [Collection("Serveur SQL")]
+    public class SitesEtConnexionsTests
+    {
+        readonly ServeurSql serveur;
+
+        public SitesEtConnexionsTests(ServeurSql serveur)
+        {
+            this.serveur = serveur;
+            serveur.CreerCatalogue("Habitat", "sites.sql");
+            serveur.CreerCatalogue("SiteA");
+            Outils.NouveauDossierDeTravail();
+            Outils.ConfigurerHabitat("Habitat");
+        }
+
+        [Fact]
+        public void LesSitesDistants_NouveauSupprimeModifie_SontEnregistresEnUneFois()
+        {
+            using (Form1 form = Outils.DemarrerForm1())
+            {
+                int lignesChargees = 0;
+                Dialogues.Mener(Outils.Controle<Button>(form, "button1").PerformClick, dialogue =>
+                {
+                    DataGridView grille = Outils.Controle<DataGridView>(dialogue, "dataGridView1");
+                    lignesChargees = grille.Rows.Count;
+
+                    Outils.Controle<Button>(dialogue, "button_nouveau").PerformClick();
+                    DataGridViewRow nouvelle = grille.Rows[3];
+                    nouvelle.Cells["ct_libelle"].Value = "Site D";
+                    nouvelle.Cells["ct_adresse_ip"].Value = "127.0.0.1";
+                    nouvelle.Cells["ct_instance"].Value = ServeurSql.Instance;
+                    nouvelle.Cells["ct_catalogue"].Value = "SiteD";
+
+                    grille.CurrentCell = grille.Rows[0].Cells["ct_libelle"];
+                    grille.Rows[0].Cells["ct_libelle"].Value = "Site A modifié";
+                    grille.Rows[0].Cells["cbxActif"].Value = "N";
+                    grille.Rows[0].Cells["ct_dern_transf"].Value = new DateTime(2026, 12, 10, 8, 30, 0);
+
+                    grille.CurrentCell = grille.Rows[2].Cells["ct_libelle"];
+                    Dialogues.Mener(Outils.Controle<Button>(dialogue, "button_suppr").PerformClick, reponse: DialogResult.Yes);
+
+                    Outils.Controle<Button>(dialogue, "button_enregistrer").PerformClick();
+                });
+
+                Assert.Equal(3, lignesChargees);
+                Assert.Equal(3L, Convert.ToInt64(ServeurSql.Valeur("Habitat", "SELECT COUNT(*) FROM client_transfert")));
+                Assert.Equal(0L, Convert.ToInt64(ServeurSql.Valeur("Habitat", "SELECT COUNT(*) FROM client_transfert WHERE ct_id = 3")));
+                Assert.Equal("Site A modifié", ServeurSql.Valeur("Habitat", "SELECT ct_libelle FROM client_transfert WHERE ct_id = 1"));
+                Assert.Equal("N", ServeurSql.Valeur("Habitat", "SELECT ct_actif FROM client_transfert WHERE ct_id = 1"));
+                Assert.Equal(new DateTime(2026, 12, 10, 8, 30, 0), ServeurSql.Valeur("Habitat", "SELECT ct_dern_transf FROM client_transfert WHERE ct_id = 1"));
+                Assert.Equal("SiteD", ServeurSql.Valeur("Habitat", "SELECT ct_catalogue FROM client_transfert WHERE ct_id = 4"));
+                Assert.Equal("O", ServeurSql.Valeur("Habitat", "SELECT ct_actif FROM client_transfert WHERE ct_id = 4"));
+            }
+        }
+
+        [Fact]
+        public void UnSiteSansCatalogue_NEstPasEnregistre()
+        {
+            using (Form1 form = Outils.DemarrerForm1())
+            {
+                System.Collections.Generic.List<string> messages = null;
+                Dialogues.Mener(Outils.Controle<Button>(form, "button1").PerformClick, dialogue =>
+                {
+                    Outils.Controle<Button>(dialogue, "button_nouveau").PerformClick();
+                    messages = Dialogues.Mener(Outils.Controle<Button>(dialogue, "button_enregistrer").PerformClick);
+                });
+
+                Assert.Equal(new[] { "ERREUR" }, messages);
+                Assert.Equal(3L, Convert.ToInt64(ServeurSql.Valeur("Habitat", "SELECT COUNT(*) FROM client_transfert")));
+            }
+        }
+
+        [Fact]
+        public void LesTestsDeConnexion_AtteignentLeServeur_EtUnCatalogueAbsentEchoue()
+        {
+            using (FormFichierConfiguration config = new FormFichierConfiguration(false))
+            {
+                config.Show();
+                Assert.Equal(new[] { "Connexion OK" }, Dialogues.Mener(Outils.Controle<Button>(config, "test_habitat").PerformClick));
+                // Le groupe Orsa est caché dans la fenêtre : son bouton est appelé directement
+                Assert.Equal(new[] { "Connexion OK" }, Dialogues.Mener(() => Outils.Appeler(config, "test_orsa_Click", null, EventArgs.Empty)));
+
+                Outils.Controle<TextBox>(config, "Catalogue_TextBox").Text = "Absent";
+                Assert.Equal(new[] { "Erreur" }, Dialogues.Mener(Outils.Controle<Button>(config, "test_habitat").PerformClick));
+                Outils.Controle<TextBox>(config, "Catalogue_TextBox").Text = "";
+                Assert.Equal(new[] { "Erreur" }, Dialogues.Mener(Outils.Controle<Button>(config, "test_habitat").PerformClick));
+            }
+
+            using (Form1 form = Outils.DemarrerForm1())
+            {
+                System.Collections.Generic.List<string> messages = new System.Collections.Generic.List<string>();
+                Dialogues.Mener(Outils.Controle<Button>(form, "button1").PerformClick, dialogue =>
+                {
+                    DataGridView grille = Outils.Controle<DataGridView>(dialogue, "dataGridView1");
+                    foreach (int ligne in new[] { 0, 2 })
+                        messages.AddRange(Dialogues.Mener(() => Outils.Appeler(grille, "OnCellClick", new DataGridViewCellEventArgs(grille.Columns["testcnx"].Index, ligne))));
+                });
+
+                Assert.Equal(new[] { "Connexion OK", "Erreur" }, messages);
+            }
+        }
+    }
+}
