@@ -276,11 +276,8 @@ namespace Transfert_habitat {
                                 Ecrire_journal("- création adresse livraison client => client: " + num_cli.ToString() + ", personne: " + id_pers_habitat.ToString());
                             }
 
-                            // This binds the central pers_id, but sp_client_livre_new is still "".
-                            // Line 240 then binds @sp_client_livre again with that "", so which
-                            // value the INSERT uses depends on how AjouterParam handles a repeated
-                            // name.
-                            bd_habitat.AjouterParam("@sp_client_livre", drPersonneHabitat["pers_id"]);
+                            // The central pers_id is the delivery client bound below.
+                            sp_client_livre_new = drPersonneHabitat["pers_id"].ToString();
                         }
                         bd_habitat.AjouterParam("@sp_client_livre", sp_client_livre_new);
 

@@ -705,15 +705,12 @@ namespace Transfert_habitat
         }
         private void ShowCursorWait()
         {
-            UseWaitCursor = true;
-            // DoEvents lets the cursor change be drawn before the long work that follows blocks
-            // the UI thread.
-            Application.DoEvents();
+            // Appelée depuis backgroundWorker1 : le curseur se change dans le thread de la fenêtre, où DoEvents le fait dessiner
+            Invoke((MethodInvoker)delegate { UseWaitCursor = true; Application.DoEvents(); });
         }
         private void ShowCursorDefault()
         {
-            UseWaitCursor = false;
-            Application.DoEvents();
+            Invoke((MethodInvoker)delegate { UseWaitCursor = false; Application.DoEvents(); });
         }
 
         /// <summary>

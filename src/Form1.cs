@@ -487,11 +487,6 @@ namespace Transfert_habitat
                 using (bd_habitat.ConnSql)
                 {
                     bd_habitat.Cmd.Connection.Open();
-                    // One Habitat transaction covers the whole loop over the sites, while each
-                    // site has a transaction of its own. A failure on any site rolls back the
-                    // Habitat transaction, including the updates already made for earlier sites.
-                    bd_habitat.Trans = bd_habitat.Cmd.Connection.BeginTransaction();
-                    bd_habitat.Cmd.Transaction = bd_habitat.Trans;
 
                     dtClientTransfert = new DataTable();
 
@@ -542,8 +537,9 @@ namespace Transfert_habitat
                                 {
                                     bd_client.Cmd.Connection.Open();
                                     bd_client.Trans = bd_client.Cmd.Connection.BeginTransaction(); //Important
-                                    //transaction par connexion mais la bd_habitat a aussi sa transaction (hors boucle)
+                                    //transaction par connexion, la bd_habitat a aussi sa transaction pour ce site
                                     bd_client.Cmd.Transaction = bd_client.Trans;
+                                    bd_habitat.Cmd.Transaction = bd_habitat.Trans = bd_habitat.Cmd.Connection.BeginTransaction();
 
                                     try
                                     {
@@ -607,13 +603,14 @@ namespace Transfert_habitat
 
                                         bd_habitat.Cmd.CommandText = sqlUpdateCliTransfer;
                                         // This uses the Habitat transaction, so the site's new
-                                        // date is only kept if the commit after the loop succeeds.
+                                        // date is only kept if the site's commit succeeds.
                                         bd_habitat.AjouterParam("@ct_dern_transf", DernierTransfert2);
                                         bd_habitat.AjouterParam("@ct_id", drClientTransfert["ct_id"]);
                                         bd_habitat.Cmd.ExecuteNonQuery();
 
                                         //(13) Commit
                                         bd_client.Trans.Commit();
+                                        bd_habitat.Trans.Commit();
 
                                         Ecrire_journal("***** FIN Transfert vers " + drClientTransfert["ct_libelle"].ToString() + " " + drClientTransfert["ct_adresse_ip"].ToString() + " OK *****");
                                         Ecrire_journal("\n");
@@ -624,9 +621,6 @@ namespace Transfert_habitat
                                     {
                                         statut_transfert = er.ToString();
 
-                                        // Once the Habitat transaction has been rolled back it can
-                                        // no longer be used, so every later site that writes to
-                                        // Habitat in this run fails.
                                         bd_habitat.Trans.Rollback();
                                         bd_client.Trans.Rollback();
                                     }
@@ -671,13 +665,6 @@ namespace Transfert_habitat
                                 }
                             }
                         }
-                    }
-
-                    // A rollback sets the transaction's Connection to null; this check avoids
-                    // calling Commit on a transaction that has already ended.
-                    if (bd_habitat.Trans.Connection != null)
-                    {
-                        bd_habitat.Trans.Commit();
                     }
 
                     bd_habitat.Cmd.Connection.Close();

@@ -59,6 +59,7 @@ namespace SqlServerStandIn
         // ---- SQL text ----
 
         static readonly Regex DateLiteral = new Regex(@"'(\d{4})(\d{2})(\d{2}) (\d{2}):(\d{2}):(\d{2})(?:\.(\d{1,3}))?'");
+        static readonly Regex DateText = new Regex(@"^\d{8} \d{2}:\d{2}:\d{2}(?:\.\d{1,3})?$");
         static readonly Regex SysTables = new Regex(@"\bsys\.tables\b", RegexOptions.IgnoreCase);
 
         // 'yyyyMMdd HH:mm:ss' -> 'yyyy-MM-dd HH:mm:ss.fff', the form dates are stored in.
@@ -201,7 +202,9 @@ namespace SqlServerStandIn
                     foreach (var p in parameters)
                         if (string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase))
                         {
-                            cmd.Parameters.AddWithValue(name, p.Value ?? DBNull.Value);
+                            // A string parameter written 'yyyyMMdd HH:mm:ss' is read as a date, as SQL Server does against a datetime.
+                            object v = p.Value is string t && DateText.IsMatch(t) ? RewriteDateLiterals("'" + t + "'").Trim('\'') : p.Value;
+                            cmd.Parameters.AddWithValue(name, v ?? DBNull.Value);
                             break;
                         }
                 }

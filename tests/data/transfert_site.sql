@@ -1,0 +1,22 @@
+-- Site 1 (client 101 d'Habitat) : une fenêtre déjà reçue, un article local, une commande avec son client, sav, acomptes
+INSERT INTO tva (tva_id, tva_taux) VALUES (1, 20);
+INSERT INTO stock (stk_id, stk_libelle) VALUES (1, 'Magasin');
+INSERT INTO stock (stk_id, stk_libelle) VALUES (2, 'Depot');
+INSERT INTO article (art_id, art_libelle, art_famille, art_puaht, art_pruht, art_puvttc, art_tva, art_fournisseur) VALUES (500, 'Fenetre ancienne', 20, 1, 1, 1, 1, 1);
+INSERT INTO article (art_id, art_libelle, art_famille, art_puaht, art_pruht, art_puvttc, art_tva, art_fournisseur) VALUES (600, 'Article local', 30, 5, 5, 12, 1, 2);
+INSERT INTO ref_article (ra_art, ra_id, ra_ref) VALUES (500, 1, 'REF-B');
+INSERT INTO ref_article (ra_art, ra_id, ra_ref) VALUES (600, 1, 'LOC-1');
+INSERT INTO personne (pers_id, pers_nom, pers_prenom, pers_tel, pers_adr1, pers_cpost) VALUES (70, 'Dupont', 'Jean', '0102030405', '1 rue des Lilas', '75001');
+INSERT INTO client_credit (cc_id, cc_pers) VALUES (7, 70);
+INSERT INTO vendeur (vend_id, vend_libelle) VALUES (9, 'Paul');
+INSERT INTO commercial (cm_id, cm_vendeur) VALUES (3, 9);
+INSERT INTO bon_commande (bc_id, bc_date, bc_cli, bc_date_liv, bc_etat) VALUES (40, '20250301 10:00:00', 7, '20250320 00:00:00', 'V');
+INSERT INTO elem_bon_commande (ebc_bc, ebc_ligne, ebc_art, ebc_ref, ebc_libelle, ebc_famille, ebc_qte, ebc_pruht, ebc_ht, ebc_tva, ebc_remise, ebc_ctva, ebc_colis) VALUES (40, 1, 500, 'REF-B', 'Fenetre PVC', 20, 2, 150, 400, 80, 0, 1, 1);
+INSERT INTO elem_bon_commande (ebc_bc, ebc_ligne, ebc_art, ebc_ref, ebc_libelle, ebc_famille, ebc_qte, ebc_pruht, ebc_ht, ebc_tva, ebc_remise, ebc_ctva, ebc_colis) VALUES (40, 2, 600, 'LOC-1', 'Article local', 30, 1, 5, 10, 2, 0, 1, 1);
+INSERT INTO commentaire_bon_commande (combc_bc, combc_ligne, combc_comm) VALUES (40, 1, 'Livrer le matin');
+INSERT INTO observation_bon_commande (obsbc_bc, obsbc_num, obsbc_libelle) VALUES (40, 1, 'Client fidele');
+INSERT INTO info_compl_bon_commande_habitat (icbc_bon, icbc_commercial, icbc_contact, icbc_facture, icbc_cloture, icbc_annule, icbc_date_livr) VALUES (40, 3, 'M. Dupont', 'F123', 'N', 'N', '20250320 00:00:00');
+INSERT INTO sav_pose (sp_id, sp_client, sp_bon_commande, sp_facture, sp_date_creation) VALUES (5, 7, 40, 0, '20250325 00:00:00');
+INSERT INTO sav_pose (sp_id, sp_client, sp_bon_commande, sp_facture, sp_date_creation) VALUES (6, 7, NULL, 0, '20250326 00:00:00');
+INSERT INTO accompte_client (ac_id, ac_bc, ac_date, ac_mode, ac_montant) VALUES (1, 40, '20250301 10:05:00', 1, 100);
+INSERT INTO accompte_client (ac_id, ac_bc, ac_date, ac_mode, ac_montant) VALUES (2, 40, '20250315 11:00:00', 2, 50);
