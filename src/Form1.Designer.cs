@@ -114,7 +114,7 @@ namespace Transfert_habitat
             // 
             this.label2.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
             this.label2.AutoSize = true;
-            this.label2.Location = new System.Drawing.Point(356, 473);
+            this.label2.Location = new System.Drawing.Point(386, 473);
             this.label2.Name = "label2";
             this.label2.Size = new System.Drawing.Size(64, 20);
             this.label2.TabIndex = 7;
@@ -123,7 +123,7 @@ namespace Transfert_habitat
             // numericUpDown_timer
             // 
             this.numericUpDown_timer.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
-            this.numericUpDown_timer.Location = new System.Drawing.Point(270, 471);
+            this.numericUpDown_timer.Location = new System.Drawing.Point(300, 471);
             this.numericUpDown_timer.Maximum = new decimal(new int[] {
             1440,
             0,
@@ -139,7 +139,7 @@ namespace Transfert_habitat
             this.label1.AutoSize = true;
             this.label1.Location = new System.Drawing.Point(12, 473);
             this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(250, 20);
+            this.label1.Size = new System.Drawing.Size(280, 20);
             this.label1.TabIndex = 5;
             this.label1.Text = "Transfert automatique toutes les";
             // 
