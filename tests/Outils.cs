@@ -48,11 +48,11 @@ namespace Transfert_habitat.Tests
         }
 
         /// <summary>
-        /// Laisse passer les messages de fenêtre jusqu'à ce que la condition soit remplie (10 s au plus)
+        /// Laisse passer les messages de fenêtre jusqu'à ce que la condition soit remplie (10 s au plus par défaut)
         /// </summary>
-        public static bool Attendre(Func<bool> condition)
+        public static bool Attendre(Func<bool> condition, int secondes = 10)
         {
-            DateTime limite = DateTime.Now.AddSeconds(10);
+            DateTime limite = DateTime.Now.AddSeconds(secondes);
             while (!condition() && DateTime.Now < limite)
             {
                 Application.DoEvents();

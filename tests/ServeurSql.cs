@@ -45,7 +45,15 @@ namespace Transfert_habitat.Tests
                 Assert.Equal(0, creation.ExitCode);
             }
             foreach (string script in scriptsDonnees)
-                Executer(catalogue, File.ReadAllText(Path.Combine(Racine, "tests", "data", script)));
+                PasserScript(catalogue, script);
+        }
+
+        /// <summary>
+        /// Passe sur le catalogue un script de données de tests/data
+        /// </summary>
+        public static void PasserScript(string catalogue, string script)
+        {
+            Executer(catalogue, File.ReadAllText(Path.Combine(Racine, "tests", "data", script)));
         }
 
         public static string ChaineConnexion(string catalogue)

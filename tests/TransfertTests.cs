@@ -30,8 +30,7 @@ namespace Transfert_habitat.Tests
             Assert.True(travail.IsBusy);
             // Mono recharge la fenêtre (Form1_Load remet transfert_en_cours à false) quand elle passe dans la zone de notification
             Func<bool> fini = () => !travail.IsBusy && !(bool)Outils.Champ(form, "transfert_en_cours");
-            for (int i = 0; i < 9 && !Outils.Attendre(fini); i++) { }
-            Assert.True(fini());
+            Assert.True(Outils.Attendre(fini, 90));
         }
 
         static string Statut(Form1 form, int ligne)
@@ -127,7 +126,7 @@ namespace Transfert_habitat.Tests
         [Fact]
         public void LesRemisesEtMajorations_SontChoisiesParArticle_SousFamille_Famille_PuisGenerales_DansLeursDates()
         {
-            ServeurSql.Executer("Habitat", File.ReadAllText(Path.Combine(ServeurSql.Racine, "tests", "data", "transfert_regles.sql")));
+            ServeurSql.PasserScript("Habitat", "transfert_regles.sql");
             using (Form1 form = Outils.DemarrerForm1())
             {
                 Lancer(form);
