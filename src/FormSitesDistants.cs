@@ -73,13 +73,13 @@ namespace Transfert_habitat
                     string isactif = row.Cells["ct_actif"].Value.ToString();
                     if (isactif is null || isactif == "" || isactif == "O")
                     {
-                        // "O" and "N" match the cbxActif column's TrueValue and FalseValue, so the
-                        // checkbox renders checked or unchecked.
-                        row.Cells["cbxActif"].Value = "O";
+                        // A bool, which the checkbox renders checked or unchecked on Windows and
+                        // under Mono alike; Mono draws "O" and "N" unchecked.
+                        row.Cells["cbxActif"].Value = true;
                     }
                     else
                     {
-                        row.Cells["cbxActif"].Value = "N";
+                        row.Cells["cbxActif"].Value = false;
                     }
                     row.Cells["testcnx"].Value = "Test"; 
                 }
@@ -148,7 +148,7 @@ namespace Transfert_habitat
                 dtClientTransfert.Rows.Add(newRow);
                 // cbxActif is unbound, so it does not follow ct_actif and must be set by hand for
                 // the row just added.
-                dataGridView1.Rows[dataGridView1.Rows.Count - 1].Cells["cbxActif"].Value = "O";
+                dataGridView1.Rows[dataGridView1.Rows.Count - 1].Cells["cbxActif"].Value = true;
             }
             catch (Exception ex)
             {
@@ -341,7 +341,10 @@ namespace Transfert_habitat
                 if (e.ColumnIndex == 0)
                 {
                     DataGridViewRow clickedRow = dataGridView1.Rows[e.RowIndex];
-                    string actif = clickedRow.Cells["cbxActif"].Value.ToString();
+                    // A click leaves the TrueValue or FalseValue ("O", "N") on Windows and a bool
+                    // under Mono; both give "O" when checked and "N" otherwise.
+                    object coche = clickedRow.Cells["cbxActif"].Value;
+                    string actif = (coche is bool ? (bool)coche : "O".Equals(coche)) ? "O" : "N";
                     // Copying into the bound ct_actif cell marks the DataRow Modified, which is
                     // what makes the save loop write the new state.
                     clickedRow.Cells["ct_actif"].Value = actif;

@@ -24,7 +24,8 @@ namespace Transfert_habitat.Tests
                 {
                     foreach (Form f in new List<Form>(OuvertesEtVisibles()))
                     {
-                        if (vues.Contains(f))
+                        // Une fenêtre non modale (Form1 quand elle s'affiche pendant l'action) n'est pas à mener
+                        if (vues.Contains(f) || !f.Modal)
                             continue;
                         vues.Add(f);
                         titres.Add(f.Text);

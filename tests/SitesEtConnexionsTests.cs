@@ -27,13 +27,16 @@ namespace Transfert_habitat.Tests
             using (Form1 form = Outils.DemarrerForm1())
             {
                 int lignesChargees = 0;
+                object[] coches = null;
                 Dialogues.Mener(Outils.Controle<Button>(form, "button1").PerformClick, dialogue =>
                 {
                     DataGridView grille = Outils.Controle<DataGridView>(dialogue, "dataGridView1");
                     lignesChargees = grille.Rows.Count;
+                    coches = new[] { grille.Rows[0].Cells["cbxActif"].FormattedValue, grille.Rows[2].Cells["cbxActif"].FormattedValue, null };
 
                     Outils.Controle<Button>(dialogue, "button_nouveau").PerformClick();
                     DataGridViewRow nouvelle = grille.Rows[3];
+                    coches[2] = nouvelle.Cells["cbxActif"].FormattedValue;
                     nouvelle.Cells["ct_libelle"].Value = "Site D";
                     nouvelle.Cells["ct_adresse_ip"].Value = "127.0.0.1";
                     nouvelle.Cells["ct_instance"].Value = ServeurSql.Instance;
@@ -41,7 +44,9 @@ namespace Transfert_habitat.Tests
 
                     grille.CurrentCell = grille.Rows[0].Cells["ct_libelle"];
                     grille.Rows[0].Cells["ct_libelle"].Value = "Site A modifié";
-                    grille.Rows[0].Cells["cbxActif"].Value = "N";
+                    // Ce qu'un clic laisse dans la case sous Mono : un booléen
+                    grille.Rows[0].Cells["cbxActif"].Value = false;
+                    grille.Rows[1].Cells["cbxActif"].Value = true;
                     grille.Rows[0].Cells["ct_dern_transf"].Value = new DateTime(2026, 12, 10, 8, 30, 0);
 
                     grille.CurrentCell = grille.Rows[2].Cells["ct_libelle"];
@@ -51,10 +56,12 @@ namespace Transfert_habitat.Tests
                 });
 
                 Assert.Equal(3, lignesChargees);
+                Assert.Equal(new object[] { true, false, true }, coches);
                 Assert.Equal(3L, Convert.ToInt64(ServeurSql.Valeur("Habitat", "SELECT COUNT(*) FROM client_transfert")));
                 Assert.Equal(0L, Convert.ToInt64(ServeurSql.Valeur("Habitat", "SELECT COUNT(*) FROM client_transfert WHERE ct_id = 3")));
                 Assert.Equal("Site A modifié", ServeurSql.Valeur("Habitat", "SELECT ct_libelle FROM client_transfert WHERE ct_id = 1"));
                 Assert.Equal("N", ServeurSql.Valeur("Habitat", "SELECT ct_actif FROM client_transfert WHERE ct_id = 1"));
+                Assert.Equal("O", ServeurSql.Valeur("Habitat", "SELECT ct_actif FROM client_transfert WHERE ct_id = 2"));
                 Assert.Equal(new DateTime(2026, 12, 10, 8, 30, 0), ServeurSql.Valeur("Habitat", "SELECT ct_dern_transf FROM client_transfert WHERE ct_id = 1"));
                 Assert.Equal("SiteD", ServeurSql.Valeur("Habitat", "SELECT ct_catalogue FROM client_transfert WHERE ct_id = 4"));
                 Assert.Equal("O", ServeurSql.Valeur("Habitat", "SELECT ct_actif FROM client_transfert WHERE ct_id = 4"));
