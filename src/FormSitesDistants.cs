@@ -161,6 +161,9 @@ namespace Transfert_habitat
         {
             try
             {
+                // The row still being edited keeps its changes pending (RowState unchanged) until
+                // it is left; ending its edit here lets the checks and the save see them.
+                BindingContext[dtClientTransfert].EndCurrentEdit();
                 //Vérification valeurs vides
                 for (int i = 0; i < dtClientTransfert.Rows.Count; i++)
                 {

@@ -41,17 +41,27 @@ namespace Transfert_habitat.Tests
                     nouvelle.Cells["ct_adresse_ip"].Value = "127.0.0.1";
                     nouvelle.Cells["ct_instance"].Value = ServeurSql.Instance;
                     nouvelle.Cells["ct_catalogue"].Value = "SiteD";
+                    // Ce qu'un clic laisse dans la case sous Mono : un booléen
+                    nouvelle.Cells["cbxActif"].Value = true;
 
                     grille.CurrentCell = grille.Rows[0].Cells["ct_libelle"];
                     grille.Rows[0].Cells["ct_libelle"].Value = "Site A modifié";
-                    // Ce qu'un clic laisse dans la case sous Mono : un booléen
                     grille.Rows[0].Cells["cbxActif"].Value = false;
-                    grille.Rows[1].Cells["cbxActif"].Value = true;
                     grille.Rows[0].Cells["ct_dern_transf"].Value = new DateTime(2026, 12, 10, 8, 30, 0);
 
                     grille.CurrentCell = grille.Rows[2].Cells["ct_libelle"];
                     Dialogues.Mener(Outils.Controle<Button>(dialogue, "button_suppr").PerformClick, reponse: DialogResult.Yes);
 
+                    Outils.Controle<Button>(dialogue, "button_enregistrer").PerformClick();
+                });
+                Assert.Equal("N", ServeurSql.Valeur("Habitat", "SELECT ct_actif FROM client_transfert WHERE ct_id = 1"));
+
+                // Un clic sur la case de la ligne en cours à l'ouverture, puis « Enregistrer » sans quitter la ligne
+                Dialogues.Mener(Outils.Controle<Button>(form, "button1").PerformClick, dialogue =>
+                {
+                    DataGridView grille = Outils.Controle<DataGridView>(dialogue, "dataGridView1");
+                    grille.CurrentCell = grille.Rows[0].Cells["cbxActif"];
+                    Outils.Appeler(grille, "OnCellContentClick", new DataGridViewCellEventArgs(grille.Columns["cbxActif"].Index, 0));
                     Outils.Controle<Button>(dialogue, "button_enregistrer").PerformClick();
                 });
 
@@ -60,8 +70,7 @@ namespace Transfert_habitat.Tests
                 Assert.Equal(3L, Convert.ToInt64(ServeurSql.Valeur("Habitat", "SELECT COUNT(*) FROM client_transfert")));
                 Assert.Equal(0L, Convert.ToInt64(ServeurSql.Valeur("Habitat", "SELECT COUNT(*) FROM client_transfert WHERE ct_id = 3")));
                 Assert.Equal("Site A modifié", ServeurSql.Valeur("Habitat", "SELECT ct_libelle FROM client_transfert WHERE ct_id = 1"));
-                Assert.Equal("N", ServeurSql.Valeur("Habitat", "SELECT ct_actif FROM client_transfert WHERE ct_id = 1"));
-                Assert.Equal("O", ServeurSql.Valeur("Habitat", "SELECT ct_actif FROM client_transfert WHERE ct_id = 2"));
+                Assert.Equal("O", ServeurSql.Valeur("Habitat", "SELECT ct_actif FROM client_transfert WHERE ct_id = 1"));
                 Assert.Equal(new DateTime(2026, 12, 10, 8, 30, 0), ServeurSql.Valeur("Habitat", "SELECT ct_dern_transf FROM client_transfert WHERE ct_id = 1"));
                 Assert.Equal("SiteD", ServeurSql.Valeur("Habitat", "SELECT ct_catalogue FROM client_transfert WHERE ct_id = 4"));
                 Assert.Equal("O", ServeurSql.Valeur("Habitat", "SELECT ct_actif FROM client_transfert WHERE ct_id = 4"));
