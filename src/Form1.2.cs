@@ -18,9 +18,8 @@ namespace Transfert_habitat
                 Ecrire_journal("-------Debut Creer Elems lots---------");
                 DateTime da1 = DernierTransfert_Habitat;
                 // The ten-minute overlap re-reads journal entries stamped just before the last
-                // transfer time. Those rows are sent again, and the plain INSERT in CreerElemLot
-                // has no existence check, so a bundle line already present at the site is inserted
-                // a second time.
+                // transfer time. Those rows are sent again; CreerElemLot inserts only the bundle
+                // lines that are not there yet.
                 da1 = da1.AddMinutes(-10);
 
                 string sqlArticles = "SELECT * FROM elem_lot a WHERE el_lot in (SELECT jel_lot FROM j_elem_lot j WHERE j.j_date > @j_date)";
@@ -55,8 +54,8 @@ namespace Transfert_habitat
         }
 
         /// <summary>
-        /// Each bundle line opens its own connection to the site. Any exception is caught here, and
-        /// the loop in CreerElemsLots goes on with the next line.
+        /// Each bundle line opens its own connection to the site. A line already there (same lot and
+        /// article) is not inserted again. An exception stops CreerElemsLots, which logs it as KO.
         /// </summary>
         void CreerElemLot(DataRow drElem)
         {
@@ -74,7 +73,8 @@ namespace Transfert_habitat
                     string el_affiche_tiket = CheckNull(drElem["el_affiche_tiket"].ToString());
 
                     using (SqlCommand command = new SqlCommand("INSERT INTO elem_lot (el_lot,el_art,el_qte,el_prix_ttc,el_famille,el_affiche_tiket) "+
-                        "SELECT @el_lot, @el_art, @el_qte, @el_prix_ttc, @el_famille, @el_affiche_tiket", habitatConnexion))
+                        "SELECT @el_lot, @el_art, @el_qte, @el_prix_ttc, @el_famille, @el_affiche_tiket " +
+                        "WHERE NOT EXISTS (SELECT 1 FROM elem_lot WHERE el_lot = @el_lot AND el_art = @el_art)", habitatConnexion))
                     {
                         command.CommandType = CommandType.Text;
                         command.Parameters.AddWithValue("@el_lot", ValeurParam(el_lot));
@@ -91,6 +91,7 @@ namespace Transfert_habitat
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -119,9 +120,9 @@ namespace Transfert_habitat
                 DateTime da1 = DernierTransfert_Habitat;
                 da1 = da1.AddMinutes(-10);
 
-                // Only journal entries of type 'U' are taken, and their column values are sent as
-                // they appear in the journal.
-                string sqlChecklot = "SELECT * from j_elem_lot "+ "where j_date > @j_date and j_type = 'U'";
+                // Only journal entries of type 'U' are taken, oldest first so the latest values
+                // are applied last, and their column values are sent as they appear in the journal.
+                string sqlChecklot = "SELECT * from j_elem_lot "+ "where j_date > @j_date and j_type = 'U' order by j_date";
 
                 DataTable dtJournal = new DataTable();
                 using (SqlDataAdapter da = new SqlDataAdapter(sqlChecklot, connexionHabitat))

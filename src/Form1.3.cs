@@ -523,7 +523,8 @@ namespace Transfert_habitat
 
         /// <summary>
         /// This pushes reference changes to every product already present on the client site. A
-        /// product whose references match nothing there aborts the whole run.
+        /// product whose references match nothing there (-1) is passed over by CreerRefsArticle;
+        /// a failed lookup (null) aborts the whole run.
         /// </summary>
         private void CreerRefs(ClassBD bd_site_distant, DataRow drSiteDistant)
         {

@@ -678,12 +678,12 @@ namespace Transfert_habitat
                         }
 
                         // Only an order that had unmatched articles adds its text to the warning
-                        // list. The buffer is then emptied for the next order.
+                        // list. The buffer then starts again from the site line for the next order.
                         if(log_STransfertartNonSync == true)
                         {
                             STransfertartNonSync.Add(STransfertartNonSyncInfo);
-                            STransfertartNonSyncInfo = "";
                         }
+                        STransfertartNonSyncInfo = "site client: " + drSiteDistant["ct_libelle"].ToString();
 
                         // supprimer tous les commentaires qui existent au niveau de commentaire_bon_commande correspondant au bon_commande bordereaux pour une éventuelle mise à jour pour les anciens bon de commandes dejà transférés
                         string query20 = string.Format("DELETE FROM commentaire_bon_commande WHERE combc_bc = {0}", bonCommID);

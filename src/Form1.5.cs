@@ -89,11 +89,10 @@ namespace Transfert_habitat {
 
                     // The existence check always keys on client plus the shop sp_id held in
                     // sp_bon_commande_ancien. When a mapping exists, it also requires the central
-                    // order number to match. If that mapping is added later, an item already
-                    // copied without an order number no longer matches, so it is inserted a second
-                    // time.
+                    // order number to match, or to be empty: an item copied before its mapping was
+                    // added has none, and is not inserted a second time.
                     if (b_cgsco_ok) {
-                        string cmdSavPoseHabitat = "SELECT * FROM sav_pose WHERE sp_client = @sp_client and sp_bon_commande  = @sp_bon_commande AND sp_bon_commande_ancien = @sp_bon_commande_ancien";
+                        string cmdSavPoseHabitat = "SELECT * FROM sav_pose WHERE sp_client = @sp_client and (sp_bon_commande  = @sp_bon_commande or sp_bon_commande is null) AND sp_bon_commande_ancien = @sp_bon_commande_ancien";
                         bd_habitat.Cmd.CommandText = cmdSavPoseHabitat;
                         bd_habitat.AjouterParam("@sp_client", num_cli);
                         bd_habitat.AjouterParam("@sp_bon_commande", bc_new);

@@ -449,13 +449,19 @@ namespace Transfert_habitat
 
                                     this.Ecrire_journal("- création elem achat => facture_achat n°: " + fa_id + ", elem art: " + elem_art);
                                 }
+                                else
+                                {
+                                    show_err_mess = true;
+                                    err_mess_0 += "\nFacture revendeur n° " + dr["fv_fac_num"].ToString() + "\n- " + dr_elem_achat["v_libelle"].ToString() + "\nref: " + dr_elem_achat["ra_ref"].ToString() + "\n";
+                                }
                             }
-                            // show_err_mess is never set to true in this method, so err_mess is
-                            // only filled here if that changes.
+                            // An invoice with lines whose article is missing on the site adds its
+                            // text to the warning list.
                             if(show_err_mess)
                             {
                                 err_mess.Add(err_mess_0);
-                                err_mess_0 = "";
+                                err_mess_0 = "site client: " + drSiteDistant["ct_libelle"].ToString();
+                                show_err_mess = false;
                             }
 
                             // The counter only increases inside the creation branch. The progress
@@ -621,7 +627,8 @@ namespace Transfert_habitat
                 parametres = parametres.Substring(0, parametres.Length - 1);
 
                 //récupération de l'id de l'article via les références récupérées    
-                string cmd = "SELECT COALESCE((SELECT ra_art FROM ref_article WHERE ra_ref in (" + parametres + ")), -1)";
+                // MAX keeps the subquery to one value when several of the references exist.
+                string cmd = "SELECT COALESCE((SELECT MAX(ra_art) FROM ref_article WHERE ra_ref in (" + parametres + ")), -1)";
 
                 bd.Cmd.CommandText = cmd;
                 return Convert.ToInt32(bd.Cmd.ExecuteScalar());

@@ -41,9 +41,12 @@ namespace Transfert_habitat
                 bd_site_avec_article.Cmd.CommandText = requete;
                 bd_site_avec_article.AjouterParam("@ra_art", ra_article);
                 // ExecuteScalar gives null when nothing is found, and Convert.ToString turns null
-                // or DBNull into an empty string. So an unknown article searches for an empty
-                // reference.
+                // or DBNull into an empty string. An unknown article therefore has no match.
                 ra_ref = Convert.ToString(bd_site_avec_article.Cmd.ExecuteScalar());
+                if (string.IsNullOrEmpty(ra_ref))
+                {
+                    return null;
+                }
 
                 requete = @"SELECT ra_art from ref_article WHERE ra_ref = @ra_ref";
                 bd_article_a_trouver.Cmd.CommandText = requete;
@@ -471,7 +474,8 @@ namespace Transfert_habitat
                 //correspond à un prix de vente unitaire ht déjà remisé sans tva
                 if (remise[cle_surprix].ToString() == "V")
                 {
-                    decimal calcul_remise = -1;
+                    // A percentage of zero or below leaves the sale price as it is.
+                    decimal calcul_remise = prix_vente_article_habitat;
                     if (!string.IsNullOrEmpty(remise[cle_pourcentage].ToString()))
                     {
                         decimal calcul_pourc = Convert.ToDecimal(remise[cle_pourcentage]);
@@ -494,7 +498,7 @@ namespace Transfert_habitat
                 }
 
                 //c'est un prix de revient
-                decimal calcul_prix = -1;
+                decimal calcul_prix = prix_revient_article_habitat;
                 if (!string.IsNullOrEmpty(remise[cle_pourcentage].ToString()))
                 {
                     decimal calcul_pourc = Convert.ToDecimal(remise[cle_pourcentage]);
@@ -663,6 +667,7 @@ namespace Transfert_habitat
         {
             FormSitesDistants fsd = new FormSitesDistants(sbServeurHabitat);
             fsd.ShowDialog(this);
+            fsd.Dispose();
         }
         private void NumericUpDown_timer_ValueChanged(object sender, EventArgs e)
         {

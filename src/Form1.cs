@@ -126,6 +126,7 @@ namespace Transfert_habitat
                     Mibenix_num_fourn = FormFichierConfiguration.orsa_num_fourn;
 
                     int iTimer = FormFichierConfiguration.Timer_periode;//Timer en minutes
+                    numericUpDown_timer.ValueChanged -= NumericUpDown_timer_ValueChanged;
                     numericUpDown_timer.Value = iTimer;
 
                     timer1.Enabled = true;
@@ -158,10 +159,9 @@ namespace Transfert_habitat
                         timer1.Start();
                     }
 
-                    // The handler is attached only after the value has been set from the
-                    // configuration, so loading the saved period does not raise ValueChanged. Each
-                    // accepted dialog adds the handler again, so a second call to Configuration
-                    // makes it fire twice per change.
+                    // The handler is detached while the value is set from the configuration and
+                    // attached again here, once, so loading the saved period does not raise
+                    // ValueChanged and each change runs it once.
                     numericUpDown_timer.ValueChanged += NumericUpDown_timer_ValueChanged;
                 }
             }
@@ -412,18 +412,17 @@ namespace Transfert_habitat
                                 string sqlDernier = "";
                                 if (existe)
                                 {
-                                    // The WHERE clause uses the Habitat company id, while the
-                                    // SELECT above filtered on the configured client number; both
-                                    // must hold the same value for this update to find the row.
+                                    // The row is found by the configured client number, as in
+                                    // the SELECT above.
                                     sqlDernier = "UPDATE journal_transfert_donnees SET " +
                                                 "jtd_date = @jtd_date " +
-                                                "WHERE jtd_agence_dest = @soc_id";
+                                                "WHERE jtd_agence_dest = @agence_dest";
                                 }
                                 else
                                 {
                                     //1ère fois
                                     sqlDernier = "insert into journal_transfert_donnees (jtd_id,jtd_date,jtd_soc,jtd_agence_origine,jtd_agence_dest,jtd_util,jtd_succes,jtd_tentative) " +
-                                            "values (0,@jtd_date,@soc_id,0,@soc_id,0,1,1)";
+                                            "values (0,@jtd_date,@soc_id,0,@agence_dest,0,1,1)";
                                 }
                                 //Commande Insert/Update
                                 using (SqlCommand cmd = new SqlCommand(sqlDernier, sqlConnexion_Mibenix))
@@ -431,6 +430,7 @@ namespace Transfert_habitat
                                     cmd.CommandType = CommandType.Text;
                                     cmd.Parameters.AddWithValue("@jtd_date", DernierTransfert_Habitat);
                                     cmd.Parameters.AddWithValue("@soc_id", soc_habitat.Soc_Id);
+                                    cmd.Parameters.AddWithValue("@agence_dest", FormFichierConfiguration.orsa_num_cli);
                                     cmd.ExecuteNonQuery();
                                 }
 
@@ -441,9 +441,11 @@ namespace Transfert_habitat
                             {
                                 string ss = eSql.ToString();
                                 // Disposing the scope without calling Complete rolls the update
-                                // back. The later using-dispose then does nothing more.
+                                // back. The later using-dispose then does nothing more, and the
+                                // outer handler logs the run as KO.
                                 scope.Dispose();
                                 BraleZo.RecupErreur.ClassErreur.Erreur(eSql.ToString(), "Transfert MIBENIX HABITAT");
+                                throw;
                             }
                         }
                     }

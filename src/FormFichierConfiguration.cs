@@ -475,12 +475,13 @@ namespace Transfert_habitat
                     //on met localhost
                     orsa_Bdd_Serveur = ".";
 
-                // Empty text keeps the previous number.
+                // Empty text keeps the previous number. Text that is not an integer gives 0, as
+                // when the file is read back.
                 if(!string.IsNullOrEmpty(orsa_num_fourn_textBox1.Text))
-                    orsa_num_fourn = Convert.ToInt32(orsa_num_fourn_textBox1.Text);
+                    int.TryParse(orsa_num_fourn_textBox1.Text, out orsa_num_fourn);
 
                 if (!String.IsNullOrEmpty(orsa_num_clie_textBox.Text))
-                    orsa_num_cli = Convert.ToInt32(orsa_num_clie_textBox.Text);
+                    int.TryParse(orsa_num_clie_textBox.Text, out orsa_num_cli);
 
                 // The cast truncates the decimal Value toward zero.
                 Timer_periode = (int)Timer_Period_numericUpDown.Value;

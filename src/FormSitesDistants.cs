@@ -104,8 +104,8 @@ namespace Transfert_habitat
         }
 
         /// <summary>
-        /// Returns the highest ct_id plus one. For example, ids 1, 4 and 7 give 8, and an empty
-        /// table gives 1. On any exception it returns 0.
+        /// Returns the highest ct_id plus one, deleted rows included. For example, ids 1, 4 and 7
+        /// give 8, and an empty table gives 1. On any exception it returns 0.
         /// </summary>
         private int GetNewID()
         {
@@ -115,7 +115,7 @@ namespace Transfert_habitat
                 int maxID = 0;
                 foreach (DataRow row in dtClientTransfert.Rows)
                 {
-                    int id = Convert.ToInt32(row["ct_id"]);
+                    int id = Convert.ToInt32(row.RowState == DataRowState.Deleted ? row["ct_id", DataRowVersion.Original] : row["ct_id"]);
                     if (id > maxID)
                     {
                         maxID = id;
@@ -277,7 +277,8 @@ namespace Transfert_habitat
                         }
                         
                         // Commit happens only after every delete, insert and update has succeeded.
-                        // Any exception goes to Rollback, and nothing is written.
+                        // Any exception goes to Rollback, nothing is written, and the form stays
+                        // open with the user's edits.
                         bd.Trans.Commit();
                         bd.Cmd.Connection.Close();
 
@@ -286,6 +287,8 @@ namespace Transfert_habitat
                     {
                         bd.Trans.Rollback();
                         BraleZo.RecupErreur.ClassErreur.Erreur(ex.ToString(), "Enregistrement client");
+                        MessageBox.Show(ex.Message, "ERREUR", MessageBoxButtons.OK);
+                        return;
                     }
                 }
                

@@ -29,11 +29,13 @@ namespace Transfert_habitat.Tests
                 Outils.Controle<TextBox>(form, "Catalogue_TextBox").Text = "Habitat";
                 Outils.Controle<NumericUpDown>(form, "Timer_Period_numericUpDown").Value = 15;
                 Outils.Controle<TextBox>(form, "orsa_catalogue_textBox").Text = "Orsa";
-                Outils.Controle<TextBox>(form, "orsa_num_fourn_textBox1").Text = "12";
+                FormFichierConfiguration.orsa_num_fourn = 12;
+                Outils.Controle<TextBox>(form, "orsa_num_fourn_textBox1").Text = "F12";
                 Outils.Controle<TextBox>(form, "orsa_num_clie_textBox").Text = "34";
                 Outils.Controle<Button>(form, "Valider_Button").PerformClick();
 
                 Assert.Equal(DialogResult.OK, form.DialogResult);
+                Assert.Equal(0, FormFichierConfiguration.orsa_num_fourn);
             }
 
             XElement config = XDocument.Load(FormFichierConfiguration.fichier_config_nom).Root;

@@ -52,6 +52,15 @@ namespace Transfert_habitat.Tests
                     grille.CurrentCell = grille.Rows[2].Cells["ct_libelle"];
                     Dialogues.Mener(Outils.Controle<Button>(dialogue, "button_suppr").PerformClick, reponse: DialogResult.Yes);
 
+                    // Un nouveau site après une suppression ; sous Mono la grille ne suit plus la table
+                    // après une suppression, la ligne est donc remplie dans la table
+                    Outils.Controle<Button>(dialogue, "button_nouveau").PerformClick();
+                    var table = (System.Data.DataTable)Outils.Champ(dialogue, "dtClientTransfert");
+                    System.Data.DataRow apres = table.Rows[table.Rows.Count - 1];
+                    apres["ct_adresse_ip"] = "127.0.0.1";
+                    apres["ct_instance"] = ServeurSql.Instance;
+                    apres["ct_catalogue"] = "SiteE";
+
                     Outils.Controle<Button>(dialogue, "button_enregistrer").PerformClick();
                 });
                 Assert.Equal("N", ServeurSql.Valeur("Habitat", "SELECT ct_actif FROM client_transfert WHERE ct_id = 1"));
@@ -67,8 +76,9 @@ namespace Transfert_habitat.Tests
 
                 Assert.Equal(3, lignesChargees);
                 Assert.Equal(new object[] { true, false, true }, coches);
-                Assert.Equal(3L, Convert.ToInt64(ServeurSql.Valeur("Habitat", "SELECT COUNT(*) FROM client_transfert")));
+                Assert.Equal(4L, Convert.ToInt64(ServeurSql.Valeur("Habitat", "SELECT COUNT(*) FROM client_transfert")));
                 Assert.Equal(0L, Convert.ToInt64(ServeurSql.Valeur("Habitat", "SELECT COUNT(*) FROM client_transfert WHERE ct_id = 3")));
+                Assert.Equal("SiteE", ServeurSql.Valeur("Habitat", "SELECT ct_catalogue FROM client_transfert WHERE ct_id = 5"));
                 Assert.Equal("Site A modifié", ServeurSql.Valeur("Habitat", "SELECT ct_libelle FROM client_transfert WHERE ct_id = 1"));
                 Assert.Equal("O", ServeurSql.Valeur("Habitat", "SELECT ct_actif FROM client_transfert WHERE ct_id = 1"));
                 Assert.Equal(new DateTime(2026, 12, 10, 8, 30, 0), ServeurSql.Valeur("Habitat", "SELECT ct_dern_transf FROM client_transfert WHERE ct_id = 1"));
@@ -78,19 +88,37 @@ namespace Transfert_habitat.Tests
         }
 
         [Fact]
-        public void UnSiteSansCatalogue_NEstPasEnregistre()
+        public void UnSiteSansCatalogueOuRefuseParLaBase_NEstPasEnregistre_EtLeDialogueGardeLaSaisie()
         {
             using (Form1 form = Outils.DemarrerForm1())
             {
                 System.Collections.Generic.List<string> messages = null;
+                long avantErreur = 0;
+                bool ouvertApresErreur = false;
                 Dialogues.Mener(Outils.Controle<Button>(form, "button1").PerformClick, dialogue =>
                 {
+                    Button enregistrer = Outils.Controle<Button>(dialogue, "button_enregistrer");
                     Outils.Controle<Button>(dialogue, "button_nouveau").PerformClick();
-                    messages = Dialogues.Mener(Outils.Controle<Button>(dialogue, "button_enregistrer").PerformClick);
+                    messages = Dialogues.Mener(enregistrer.PerformClick);
+                    avantErreur = Convert.ToInt64(ServeurSql.Valeur("Habitat", "SELECT COUNT(*) FROM client_transfert"));
+
+                    DataGridViewRow nouvelle = Outils.Controle<DataGridView>(dialogue, "dataGridView1").Rows[3];
+                    nouvelle.Cells["ct_adresse_ip"].Value = "127.0.0.1";
+                    nouvelle.Cells["ct_instance"].Value = ServeurSql.Instance;
+                    nouvelle.Cells["ct_catalogue"].Value = "SiteD";
+                    // Un autre poste a pris l'identifiant 4 entre-temps : la base refuse
+                    ServeurSql.Executer("Habitat", "INSERT INTO client_transfert (ct_id, ct_libelle) VALUES (4, 'Autre poste')");
+                    messages.AddRange(Dialogues.Mener(enregistrer.PerformClick));
+                    ouvertApresErreur = dialogue.Visible;
+
+                    ServeurSql.Executer("Habitat", "DELETE FROM client_transfert WHERE ct_id = 4");
+                    enregistrer.PerformClick();
                 });
 
-                Assert.Equal(new[] { "ERREUR" }, messages);
-                Assert.Equal(3L, Convert.ToInt64(ServeurSql.Valeur("Habitat", "SELECT COUNT(*) FROM client_transfert")));
+                Assert.Equal(new[] { "ERREUR", "ERREUR" }, messages);
+                Assert.Equal(3L, avantErreur);
+                Assert.True(ouvertApresErreur);
+                Assert.Equal("SiteD", ServeurSql.Valeur("Habitat", "SELECT ct_catalogue FROM client_transfert WHERE ct_id = 4"));
             }
         }
 

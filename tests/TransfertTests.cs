@@ -110,7 +110,10 @@ namespace Transfert_habitat.Tests
                     "INSERT INTO j_article (jart_id, j_date) VALUES (2, '" + dernier.AddMinutes(-6).ToString("yyyyMMdd HH:mm:ss") + "');");
                 ServeurSql.Executer("Site1", "UPDATE info_compl_bon_commande_habitat SET icbc_contact = 'Mme Dupont';" +
                     "INSERT INTO j_info_compl_bon_commande_habitat (jicbc_bon, j_date) VALUES (40, '" + dernier.AddMinutes(-3).ToString("yyyyMMdd HH:mm:ss") + "');" +
-                    "INSERT INTO accompte_client (ac_id, ac_bc, ac_date, ac_mode, ac_montant) VALUES (3, 40, '20250401 09:00:00', 1, 25);");
+                    "INSERT INTO accompte_client (ac_id, ac_bc, ac_date, ac_mode, ac_montant) VALUES (3, 40, '20250401 09:00:00', 1, 25);" +
+                    // le sav 6, remonté sans bon de commande, en reçoit un
+                    "UPDATE sav_pose SET sp_bon_commande = 40 WHERE sp_id = 6;" +
+                    "INSERT INTO j_sav_pose (jsp_id, j_date) VALUES (6, '" + dernier.AddMinutes(-3).ToString("yyyyMMdd HH:mm:ss") + "');");
                 Lancer(form);
 
                 Assert.Equal("OK", Statut(form, 0));
@@ -119,6 +122,7 @@ namespace Transfert_habitat.Tests
                 Assert.Equal("Mme Dupont", V("Habitat", "SELECT icbc_contact FROM info_compl_bon_commande_habitat WHERE icbc_bon = 31"));
                 Assert.Equal(150m, D("Habitat", "SELECT SUM(ccr_montant) FROM client_client_reglement WHERE ccr_bc = 31"));
                 Assert.Equal(1L, N("Habitat", "SELECT COUNT(*) FROM bon_commande WHERE bc_cli = 101 AND bc_id > 30"));
+                Assert.Equal(1L, N("Habitat", "SELECT COUNT(*) FROM sav_pose WHERE sp_client = 101 AND sp_bon_commande_ancien = 6"));
                 Assert.True((DateTime)V("Habitat", "SELECT ct_dern_transf FROM client_transfert WHERE ct_id = 1") > dernier);
             }
         }
@@ -140,7 +144,8 @@ namespace Transfert_habitat.Tests
                     ("R14", 60m, 90m),    // générale 'R' 20 % ; générale sur achat 50 %
                     ("R15", 60m, 90m),    // remise et majoration d'article hors de leurs dates : générales
                     ("R16", 52m, 78m),    // article 'R' + 2 jusqu'en 2099
-                    ("R17", 150m, 232.1m) // sous-famille 'V' 25 % à la tva de 5,5 %
+                    ("R17", 150m, 232.1m), // sous-famille 'V' 25 % à la tva de 5,5 %
+                    ("R18", 100m, 150m)   // article 'V' 0 % : le prix de vente hors taxe
                 };
                 foreach (var (reference, achat, vente) in attendus)
                 {

@@ -28,7 +28,11 @@ INSERT INTO article (art_id, art_libelle, art_famille, art_puaht, art_pruht, art
 INSERT INTO ref_article (ra_art, ra_id, ra_ref) VALUES (17, 1, 'R17');
 INSERT INTO article_vendable (av_article, av_tva_fix) VALUES (17, 'N');
 INSERT INTO article_sous_famille (asf_art, asf_sous_fam) VALUES (17, 300);
+INSERT INTO article (art_id, art_libelle, art_famille, art_puaht, art_pruht, art_puvttc, art_tva) VALUES (18, 'Article 18', 40, 50, 50, 120, 1);
+INSERT INTO ref_article (ra_art, ra_id, ra_ref) VALUES (18, 1, 'R18');
+INSERT INTO article_vendable (av_article, av_tva_fix) VALUES (18, 'N');
 INSERT INTO remise_client (rc_cli, rc_art, rc_fam, rc_sur_prix, rc_pourc, rc_unit, rc_debut, rc_fin) VALUES (101, NULL, 30, 'R', NULL, 5, NULL, NULL);
+INSERT INTO remise_client (rc_cli, rc_art, rc_fam, rc_sur_prix, rc_pourc, rc_unit, rc_debut, rc_fin) VALUES (101, 18, NULL, 'V', 0, NULL, NULL, NULL);
 INSERT INTO remise_client (rc_cli, rc_art, rc_fam, rc_sur_prix, rc_pourc, rc_unit, rc_debut, rc_fin) VALUES (101, 13, NULL, 'V', NULL, 12, NULL, NULL);
 INSERT INTO remise_client (rc_cli, rc_art, rc_fam, rc_sur_prix, rc_pourc, rc_unit, rc_debut, rc_fin) VALUES (101, NULL, NULL, 'R', 20, NULL, NULL, NULL);
 INSERT INTO remise_client (rc_cli, rc_art, rc_fam, rc_sur_prix, rc_pourc, rc_unit, rc_debut, rc_fin) VALUES (101, 15, NULL, 'R', NULL, 1, '20990101 00:00:00', NULL);
