@@ -189,7 +189,8 @@ namespace Transfert_habitat
                         DataTable dt3 = new DataTable();
                         string query3 = "SELECT elem_bon_commande.*, asf.*, article.art_fournisseur, ra_ref FROM elem_bon_commande " +
                                         "JOIN article ON article.art_id = elem_bon_commande.ebc_art " +
-                                        "JOIN ref_article on ra_art = ebc_art " +
+                                        // one reference per article, so that each line is read once
+                                        "JOIN ref_article on ra_art = ebc_art AND ra_id = (SELECT MIN(r.ra_id) FROM ref_article r WHERE r.ra_art = ebc_art) " +
                                         "LEFT JOIN article_sous_famille asf ON asf.asf_art = elem_bon_commande.ebc_art " +
                                         string.Format("WHERE elem_bon_commande.ebc_bc = '{0}'", row["bc_id"]);
 

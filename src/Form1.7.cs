@@ -345,7 +345,8 @@ namespace Transfert_habitat
 
                             // Récupérer les éléments de cette facture dans la BD Habitat
                             DataTable dt_elem_achat = new DataTable();
-                            string cmd_elem = "SELECT * FROM vente join ref_article ref on v_art = ref.ra_art where v_fac = @v_fac ORDER by v_id";
+                            // One reference per article, so that each sale line is read once.
+                            string cmd_elem = "SELECT * FROM vente join ref_article ref on v_art = ref.ra_art and ref.ra_id = (SELECT MIN(r.ra_id) FROM ref_article r WHERE r.ra_art = v_art) where v_fac = @v_fac ORDER by v_id";
                             try
                             {
                                 bd_habitat.Cmd.CommandText = cmd_elem;

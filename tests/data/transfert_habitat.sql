@@ -13,6 +13,7 @@ INSERT INTO article (art_id, art_libelle, art_famille, art_puaht, art_pruht, art
 INSERT INTO article (art_id, art_libelle, art_famille, art_puaht, art_pruht, art_puvttc, art_tva, art_actif, art_type, art_fournisseur) VALUES (3, 'Poignee', 10, 60, 50, 120, 1, 'O', 'N', 3);
 INSERT INTO ref_article (ra_art, ra_id, ra_ref) VALUES (1, 1, 'REF-A');
 INSERT INTO ref_article (ra_art, ra_id, ra_ref) VALUES (2, 1, 'REF-B');
+INSERT INTO ref_article (ra_art, ra_id, ra_ref) VALUES (2, 2, 'REF-B2');
 INSERT INTO ref_article (ra_art, ra_id, ra_ref) VALUES (3, 1, 'REF-C');
 INSERT INTO article_vendable (av_article, av_tva_fix) VALUES (1, 'N');
 INSERT INTO article_vendable (av_article, av_tva_fix) VALUES (2, 'N');
