@@ -442,9 +442,8 @@ namespace Transfert_habitat
                                 string ss = eSql.ToString();
                                 // Disposing the scope without calling Complete rolls the update
                                 // back. The later using-dispose then does nothing more, and the
-                                // outer handler logs the run as KO.
+                                // outer handler logs the error and the run as KO.
                                 scope.Dispose();
-                                BraleZo.RecupErreur.ClassErreur.Erreur(eSql.ToString(), "Transfert MIBENIX HABITAT");
                                 throw;
                             }
                         }
