@@ -458,7 +458,7 @@ namespace Transfert_habitat
                     else
                     {
                         statut_transfert = "ERREUR. " + string.Format("Impossible de retrouver l'ID de l'article Habitat ayant la référence '{0}' ", dtRefArt.Rows[0]["ra_ref"]) +
-                                           "dans le site client n° " + num_cli.ToString() + " lors de la mise à jour des articles.";
+                                           "dans le site client n° " + num_cli + " lors de la mise à jour des articles.";
                         throw new Exception(statut_transfert);
                     }
                 }
@@ -594,7 +594,7 @@ namespace Transfert_habitat
                     }
                     else
                     {
-                        statut_transfert = "ERREUR. " + string.Format("Impossible de récupérer l'ID de l'article Habitat ayant la référence '{0}' ", dtArticle.Rows[0]["ra_ref"]) + "dans la societe fille n° " + num_cli.ToString() + " lors de la mise à jour des articles.";
+                        statut_transfert = "ERREUR. " + string.Format("Impossible de récupérer l'ID de l'article Habitat ayant la référence '{0}' ", dtArticle.Rows[0]["ra_ref"]) + "dans la societe fille n° " + num_cli + " lors de la mise à jour des articles.";
                         throw new Exception(statut_transfert);
                     }
 

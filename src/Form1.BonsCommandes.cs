@@ -405,7 +405,7 @@ namespace Transfert_habitat
                         }
                         // vérifier si l'addresse de livraison du client existe
                         // 10/07/2020: Ce test est valable que le client existe ou pas. 
-                        string query9 = string.Format("SELECT * FROM adresse_livraison_client WHERE adrl_cli = {0} and adrl_pers = {1}", num_cli.ToString(), pers_id);
+                        string query9 = string.Format("SELECT * FROM adresse_livraison_client WHERE adrl_cli = {0} and adrl_pers = {1}", num_cli, pers_id);
                         DataTable dt9_10 = new DataTable();
                         bd_habitat.Cmd.CommandText = query9;
                         bd_habitat.DataAdapter.SelectCommand = bd_habitat.Cmd;
@@ -421,7 +421,7 @@ namespace Transfert_habitat
 
                             bd_habitat.Cmd.ExecuteNonQuery();
 
-                            Ecrire_journal("- création adresse livraison client => client: " + num_cli.ToString() + ", personne: " + pers_id.ToString());
+                            Ecrire_journal("- création adresse livraison client => client: " + num_cli + ", personne: " + pers_id);
                         }
 
                         // récupérer le libellé du vendeur basé sur commercial id
@@ -629,7 +629,7 @@ namespace Transfert_habitat
                                     // and family, is multiplied by the remote quantity. The
                                     // quantity is parsed with the invariant culture. For example,
                                     // 12.50 × 4 gives 50.00.
-                                    montantHT = RecupPrixRemiseHT(idart.ToString(), row2["asf_sous_fam"].ToString(), famille.ToString(), bd_habitat, prixTtc, prixHt, tva.ToString(), row2["ra_ref"].ToString(), ref estremise, bonCommID) * Decimal.Parse(FormatDecimal(row2["ebc_qte"].ToString()), CultureInfo.InvariantCulture);
+                                    montantHT = RecupPrixRemiseHT(idart.ToString(), row2["asf_sous_fam"].ToString(), famille, bd_habitat, prixTtc, prixHt, tva.ToString(), row2["ra_ref"].ToString(), ref estremise, bonCommID) * Decimal.Parse(FormatDecimal(row2["ebc_qte"].ToString()), CultureInfo.InvariantCulture);
 
                                     // The rate is looked up in the in-memory dt_tva table by the
                                     // habitat VAT code. The query just above runs against the
@@ -820,13 +820,13 @@ namespace Transfert_habitat
                     });
                 }             
 
-                Ecrire_journal("-------FIN remonter bons de commandes OK " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                Ecrire_journal("-------FIN remonter bons de commandes OK " + bd_habitat.ConnSql.ConnectionString + " ---------");
                 Ecrire_journal("\n");
 
             }
             catch (Exception ex)
             {
-                Ecrire_journal("----- Remonter bons de commandes KO  " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                Ecrire_journal("----- Remonter bons de commandes KO  " + bd_habitat.ConnSql.ConnectionString + " ---------");
                 Ecrire_journal("\n");
                 // A message set by a failed step is kept. The generic text is used only when no
                 // step set one.

@@ -12,7 +12,7 @@ namespace Transfert_habitat
 {
     public partial class Form1 : Form
     {
-        private void CreationBonsPreparation(BraleZo.BD.ClassBD bd_site_distant, DataRow drSiteDistant)
+        private void CreationBonsPreparation(ClassBD bd_site_distant, DataRow drSiteDistant)
         {
             try
             {
@@ -191,7 +191,7 @@ namespace Transfert_habitat
 
 
                             // vérifier s'il existe déjà le bon de préparation
-                            var v = (dtCreateBP != null && dtCreateBP.Rows.Count > 0) ? true : false;
+                            var v = (dtCreateBP != null && dtCreateBP.Rows.Count > 0);
 
                             // crée le bon de préparation s'il n'existe pas déjà.
                             if (!v)
@@ -252,7 +252,7 @@ namespace Transfert_habitat
                     return;
                 }
 
-                this.Ecrire_journal("-------FIN descendre infos compl bons de commandes OK " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                this.Ecrire_journal("-------FIN descendre infos compl bons de commandes OK " + bd_habitat.ConnSql.ConnectionString + " ---------");
                 this.Ecrire_journal("\n");
             }
             catch (Exception ex)
@@ -271,7 +271,7 @@ namespace Transfert_habitat
             }
         }
 
-        private void DescendreFacturesRevendeur(BraleZo.BD.ClassBD bd_site_distant, DataRow drSiteDistant)
+        private void DescendreFacturesRevendeur(ClassBD bd_site_distant, DataRow drSiteDistant)
         {
             try
             {
@@ -335,7 +335,7 @@ namespace Transfert_habitat
 
 
                         // si la facture revendeur n'existe pas alors la créer
-                        var v = (dt_fact_achat != null && dt_fact_achat.Rows.Count > 0) ? true : false;
+                        var v = (dt_fact_achat != null && dt_fact_achat.Rows.Count > 0);
                         // Existing invoices are neither updated nor given new lines; only missing
                         // ones are created.
                         if (!v)
@@ -491,7 +491,7 @@ namespace Transfert_habitat
                     return;
                 }
 
-                this.Ecrire_journal("-------FIN Descente des factures revendeurs OK " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                this.Ecrire_journal("-------FIN Descente des factures revendeurs OK " + bd_habitat.ConnSql.ConnectionString + " ---------");
                 this.Ecrire_journal("\n");
             }
             catch (Exception ex)

@@ -17,7 +17,7 @@ namespace Transfert_habitat
         {
             try
             {
-                Ecrire_journal("-------Debut remonter infos compl bons de commandes " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                Ecrire_journal("-------Debut remonter infos compl bons de commandes " + bd_habitat.ConnSql.ConnectionString + " ---------");
 
                 GetSqlConnectionStringBuilder(drSiteDistant);
 
@@ -456,12 +456,12 @@ namespace Transfert_habitat
                     }
                 }
 
-                Ecrire_journal("-------FIN remonter infos compl bons de commandes OK " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                Ecrire_journal("-------FIN remonter infos compl bons de commandes OK " + bd_habitat.ConnSql.ConnectionString + " ---------");
                 Ecrire_journal("\n");
             }
             catch (Exception ex)
             {
-                Ecrire_journal("----- Remonter infos compl bons de commandes KO  " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                Ecrire_journal("----- Remonter infos compl bons de commandes KO  " + bd_habitat.ConnSql.ConnectionString + " ---------");
                 Ecrire_journal("\n");
 
                 // A message already set by an inner catch or check is kept, so the user sees the
@@ -485,7 +485,7 @@ namespace Transfert_habitat
         {
             try
             {
-                Ecrire_journal("-------Debut descendre 'icbc_date_cotes, icbc_prise_cote_termine, icbc_date_retour_pc, icbc_date_livr, icbc_date_pose, icbc_etat_pose' de la table infos compl bons de commandes. " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                Ecrire_journal("-------Debut descendre 'icbc_date_cotes, icbc_prise_cote_termine, icbc_date_retour_pc, icbc_date_livr, icbc_date_pose, icbc_etat_pose' de la table infos compl bons de commandes. " + bd_habitat.ConnSql.ConnectionString + " ---------");
 
                 DataTable dtInfosComplSF = new DataTable();
                 string selectInfoCompSF = "";
@@ -626,12 +626,12 @@ namespace Transfert_habitat
                     }
                 }
 
-                Ecrire_journal("-------FIN descendre infos compl bons de commandes OK " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                Ecrire_journal("-------FIN descendre infos compl bons de commandes OK " + bd_habitat.ConnSql.ConnectionString + " ---------");
                 Ecrire_journal("\n");
             }
             catch (Exception ex)
             {
-                Ecrire_journal("----- Descendre infos compl bons de commandes KO  " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                Ecrire_journal("----- Descendre infos compl bons de commandes KO  " + bd_habitat.ConnSql.ConnectionString + " ---------");
                 Ecrire_journal("\n");
 
                 if (string.IsNullOrEmpty(statut_transfert))
@@ -650,7 +650,7 @@ namespace Transfert_habitat
         {
             try
             {
-                Ecrire_journal("-------Debut remonter acomptes/reglements " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                Ecrire_journal("-------Debut remonter acomptes/reglements " + bd_habitat.ConnSql.ConnectionString + " ---------");
 
                 DataTable dtAccompte = new DataTable();
                 string selectAccompte = "";
@@ -781,12 +781,12 @@ namespace Transfert_habitat
                     }
                 }
 
-                Ecrire_journal("-------FIN remonter bons de commandes OK " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                Ecrire_journal("-------FIN remonter bons de commandes OK " + bd_habitat.ConnSql.ConnectionString + " ---------");
                 Ecrire_journal("\n");
             }
             catch (Exception ex)
             {
-                Ecrire_journal("----- Remonter acomptes/reglements KO  " + bd_habitat.ConnSql.ConnectionString.ToString() + " ---------");
+                Ecrire_journal("----- Remonter acomptes/reglements KO  " + bd_habitat.ConnSql.ConnectionString + " ---------");
                 Ecrire_journal("\n");
 
                 if (string.IsNullOrEmpty(statut_transfert))

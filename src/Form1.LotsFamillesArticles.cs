@@ -30,17 +30,14 @@ namespace Transfert_habitat
                     da.Fill(dtElemsLots);
                 }
 
-                int i_article = 0;
-                // i_article always equals i + 1 and is used only for the percentage.
                 for (int i = 0; i < dtElemsLots.Rows.Count; i++)
                 {
                     DataRow drElem = dtElemsLots.Rows[i];
-                    i_article++;
 
                     CreerElemLot(drElem);
 
                     // Mise à jour de la Progression!!
-                    backgroundWorker1.ReportProgress(i_article * 100 / dtElemsLots.Rows.Count);
+                    backgroundWorker1.ReportProgress((i + 1) * 100 / dtElemsLots.Rows.Count);
                 }
 
                 Ecrire_journal("-------FIN Creer Article OK---------");

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using System.Net.NetworkInformation;
-using DataRowCollection = System.Data.DataRowCollection;
 using System.ComponentModel;
 using System.Drawing;
 
@@ -346,7 +345,7 @@ namespace Transfert_habitat
                     // recup_remise_ok set to false.
                     if (id_bon_commande != null)
                     {
-                        statut_transfert = $"Erreur lors de la remontée de bon de commande: Aucune remise n'a été récupérée dans la BD '{bd.Catalog}' pour l'élément ayant la référence '{ref_article}' du bon de commande n° {id_bon_commande} pour le client n° {num_cli.ToString()}.\n" +
+                        statut_transfert = $"Erreur lors de la remontée de bon de commande: Aucune remise n'a été récupérée dans la BD '{bd.Catalog}' pour l'élément ayant la référence '{ref_article}' du bon de commande n° {id_bon_commande} pour le client n° {num_cli}.\n" +
                             "Le transfert est annulé pour ce site.";
                         throw new Exception(statut_transfert);
                     }
@@ -455,7 +454,7 @@ namespace Transfert_habitat
                     recup_remise_ok = false;
                     if(id_bon_commande != null)
                     {
-                        statut_transfert = $"Erreur lors de la remontée de bon de commande: Aucune remise n'a été trouvée dans la BD '{bd.Catalog}' pour l'élément ayant la référence '{ref_article}' du bon de commande n° {id_bon_commande} pour le client n° {num_cli.ToString()}.\n" +
+                        statut_transfert = $"Erreur lors de la remontée de bon de commande: Aucune remise n'a été trouvée dans la BD '{bd.Catalog}' pour l'élément ayant la référence '{ref_article}' du bon de commande n° {id_bon_commande} pour le client n° {num_cli}.\n" +
                             "Le transfert est annulé pour ce site.";
                         throw new Exception(statut_transfert);
                     }
@@ -605,7 +604,7 @@ namespace Transfert_habitat
                 }
                 // Process.Start on a file path opens it with the program associated with its
                 // extension.
-                Process.Start(@nom_journal_suivi_article);
+                Process.Start(nom_journal_suivi_article);
             }
             catch (Exception ex)
             {

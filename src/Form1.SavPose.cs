@@ -116,7 +116,7 @@ namespace Transfert_habitat {
                     }
 
                     //check if Sav Pose already exists in destination
-                    bool b_sav_pose_exists = DtSavPoseHabitat != null && DtSavPoseHabitat.Rows.Count > 0 ? true : false;
+                    bool b_sav_pose_exists = DtSavPoseHabitat != null && DtSavPoseHabitat.Rows.Count > 0;
                     // Only missing rows are inserted. Items that already exist centrally are never
                     // updated here and report no progress.
                     if (!b_sav_pose_exists) {
@@ -125,7 +125,7 @@ namespace Transfert_habitat {
                         // table MAX returns NULL, which Convert.ToString turns into "", so the id
                         // becomes 1. Nothing here locks the table between this read and the
                         // INSERT.
-                        string cmdMax = string.Format("SELECT MAX(sp_id) + 1 from sav_pose");
+                        string cmdMax = "SELECT MAX(sp_id) + 1 from sav_pose";
                         bd_habitat.Cmd.CommandText = cmdMax;
                         string sp_id_new = "";
                         try {
@@ -263,7 +263,7 @@ namespace Transfert_habitat {
                             bd_habitat.AjouterParam("@adrl_pers", id_pers_habitat);
                             bd_habitat.DataAdapter.SelectCommand = bd_habitat.Cmd;
                             bd_habitat.DataAdapter.Fill(DtAdreLivCli);
-                            bool b_adre_liv_cli_exists = DtAdreLivCli != null && DtAdreLivCli.Rows.Count > 0 ? true : false;
+                            bool b_adre_liv_cli_exists = DtAdreLivCli != null && DtAdreLivCli.Rows.Count > 0;
                             // A delivery-address link between this client and the central person
                             // is created once, only if one is not already there.
                             if (!b_adre_liv_cli_exists) {
@@ -272,7 +272,7 @@ namespace Transfert_habitat {
                                 bd_habitat.AjouterParam("@adrl_cli", num_cli);
                                 bd_habitat.AjouterParam("@adrl_pers", id_pers_habitat);
                                 bd_habitat.Cmd.ExecuteNonQuery();
-                                Ecrire_journal("- création adresse livraison client => client: " + num_cli.ToString() + ", personne: " + id_pers_habitat.ToString());
+                                Ecrire_journal("- création adresse livraison client => client: " + num_cli + ", personne: " + id_pers_habitat);
                             }
 
                             // The central pers_id is the delivery client bound below.
@@ -362,7 +362,7 @@ namespace Transfert_habitat {
                         bd_site_distant.DataAdapter.SelectCommand = bd_site_distant.Cmd;
                         bd_site_distant.DataAdapter.Fill(DtSpSiteDistant);
 
-                        bool sp_exists_site_distant = DtSpSiteDistant != null && DtSpSiteDistant.Rows.Count > 0 ? true : false;
+                        bool sp_exists_site_distant = DtSpSiteDistant != null && DtSpSiteDistant.Rows.Count > 0;
                         // The continue skips the ReportProgress call, so the last reported
                         // percentage can stay below 100.
                         if (!sp_exists_site_distant) continue;

@@ -82,7 +82,7 @@ namespace Transfert_habitat
         {
             try
             {
-                this.Text = "Transfert de données automatisé sur sites distants v." + 4.ToString();
+                this.Text = "Transfert de données automatisé sur sites distants v.4";
 
                 transfert_en_cours = false;
                 Configuration(true);
@@ -437,9 +437,8 @@ namespace Transfert_habitat
                                 scope.Complete();
                                 Ecrire_journal("---- FIN Transfert vers MIBENIX");
                             }
-                            catch (Exception eSql)
+                            catch (Exception)
                             {
-                                string ss = eSql.ToString();
                                 // Disposing the scope without calling Complete rolls the update
                                 // back. The later using-dispose then does nothing more, and the
                                 // outer handler logs the error and the run as KO.
@@ -714,13 +713,11 @@ namespace Transfert_habitat
                     // Vérification si l'exception est une erreur de timeout
                     if (ex.Number == -2 && ex.ToString().Contains("Timeout expired"))
                     {
-                        string s = string.Format("Impossible de se connecter au site client {0} après {1} secondes.", drSiteDistant["ct_libelle"], timeout);
-                        statut_transfert = s;
+                        statut_transfert = string.Format("Impossible de se connecter au site client {0} après {1} secondes.", drSiteDistant["ct_libelle"], timeout);
                     }
                     else
                     {
-                        string s = string.Format("Impossible de se connecter au site client {0}.", drSiteDistant["ct_libelle"]);
-                        statut_transfert = s;
+                        statut_transfert = string.Format("Impossible de se connecter au site client {0}.", drSiteDistant["ct_libelle"]);
                     }
                     return false;
                 }
@@ -962,12 +959,9 @@ namespace Transfert_habitat
                     da.Fill(dtArticle);
                 }
 
-                int numero_Article = 0;
-
                 for (int i = 0; i < dtArticle.Rows.Count; i++)
                 {
                     DataRow drArticle = dtArticle.Rows[i];
-                    numero_Article = numero_Article + 1;
 
                     DataTable dtRefArt = new DataTable();
                     using (SqlDataAdapter da = new SqlDataAdapter("SELECT * FROM ref_article WHERE ra_art = @ra_art",
@@ -980,9 +974,7 @@ namespace Transfert_habitat
                     //Creation article HABITAT---------------------------------------
                     CreerArticleHabitat(drArticle, dtRefArt, sqlConnexion_Mibenix);
 
-                    // numero_Article always equals i + 1, so this is the same percentage
-                    // calculation as for families.
-                    backgroundWorker1.ReportProgress(numero_Article * 100 / dtArticle.Rows.Count);
+                    backgroundWorker1.ReportProgress((i + 1) * 100 / dtArticle.Rows.Count);
                 }
                 Ecrire_journal("-------FIN Creer Article OK---------");
             }

@@ -588,50 +588,44 @@ namespace Transfert_habitat
         {
             try
             {
-                string bdd_serveur = serveur;
-                string bdd_instance = instance;
-                string bdd_catalogue = catalogue;
-
-                string bdd_libelle = libelle;
-
                 // Each empty field stops the test with its own message before any connection is
                 // tried. The local choice always passes ".", so the server check can only trip in
                 // distant mode.
-                if (String.IsNullOrEmpty(bdd_serveur))
+                if (String.IsNullOrEmpty(serveur))
                 {
                     MessageBox.Show("Merci de renseigner l'adresse ip du serveur", "Erreur", MessageBoxButtons.OK);
                     return;
                 }
 
-                if(String.IsNullOrEmpty(bdd_instance))
+                if(String.IsNullOrEmpty(instance))
                 {
                     MessageBox.Show("Merci de renseigner l'instance du serveur", "Erreur", MessageBoxButtons.OK);
                     return;
                 }
 
-                if(String.IsNullOrEmpty(bdd_catalogue))
+                if(String.IsNullOrEmpty(catalogue))
                 {
                     MessageBox.Show("Merci de renseigner le catalogue du serveur", "Erreur", MessageBoxButtons.OK);
                     return;
                 }
 
 
-                System.Data.SqlClient.SqlConnectionStringBuilder ccnbld = new System.Data.SqlClient.SqlConnectionStringBuilder();
+                System.Data.SqlClient.SqlConnectionStringBuilder builder = new System.Data.SqlClient.SqlConnectionStringBuilder();
 
                 // Setting UserID and Password uses SQL Server authentication rather than the
                 // Windows account.
-                ccnbld.UserID = "clients";
-                ccnbld.Password = "MOT_DE_PASSE_SQL";
-                ccnbld.InitialCatalog = catalogue;
+                builder.UserID = "clients";
+                builder.Password = "MOT_DE_PASSE_SQL";
+                builder.InitialCatalog = catalogue;
                 // DataSource takes the form server\instance: "." with "sqlexpress2014" gives
                 // ".\sqlexpress2014", a named instance on the local machine.
-                ccnbld.DataSource = bdd_serveur + "\\" + bdd_instance;
+                builder.DataSource = serveur + "\\" + instance;
 
                 try
                 {
                     // The wait cursor is restored in finally whether the open succeeds or fails.
                     Cursor.Current = Cursors.WaitCursor;
-                    using (System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(ccnbld.ConnectionString))
+                    using (System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(builder.ConnectionString))
                     {
                         connection.Open();
 
@@ -639,13 +633,13 @@ namespace Transfert_habitat
                         // execute on the opened catalogue.
                         using (System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand("SELECT COUNT(*) FROM sys.tables", connection))
                         {
-                            int count = Convert.ToInt32(command.ExecuteScalar());
+                            command.ExecuteScalar();
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("Erreur de connexion au site client " + bdd_libelle + ".\nVeuillez vérifier les informations de connexion.\n" + ex.ToString(), "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("Erreur de connexion au site client " + libelle + ".\nVeuillez vérifier les informations de connexion.\n" + ex.ToString(), "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                     // Returning here skips the success message below.
                     return;

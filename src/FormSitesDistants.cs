@@ -460,7 +460,7 @@ namespace Transfert_habitat
                             string query = "SELECT COUNT(*) FROM sys.tables";
                             using (SqlCommand command = new SqlCommand(query, connection))
                             {
-                                int tableCount = Convert.ToInt32(command.ExecuteScalar());
+                                command.ExecuteScalar();
                             }
                         }
                     }
