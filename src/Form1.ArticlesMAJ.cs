@@ -211,7 +211,7 @@ namespace Transfert_habitat
                     bd_site_distant.AjouterParam("@art_majoration", DBNull.Value);
                     bd_site_distant.AjouterParam("@art_promo", DBNull.Value);
                     bd_site_distant.AjouterParam("@art_type", ' ');
-                    bd_site_distant.AjouterParam("@art_fournisseur", 1);
+                    bd_site_distant.AjouterParam("@art_fournisseur", numero_fournisseur_habitat);
                     bd_site_distant.AjouterParam("@art_coeff_port", drArticle["art_coeff_port"]);
                     bd_site_distant.AjouterParam("@art_valeur_stk", DBNull.Value);
                     bd_site_distant.AjouterParam("@art_ecotaxe", drArticle["art_ecotaxe"]);
@@ -376,7 +376,7 @@ namespace Transfert_habitat
                         bd_site_distant.AjouterParam("@art_puvttc", prix_vente_ttc);
                         bd_site_distant.AjouterParam("@art_tva", drArticle["art_tva"]);
                         bd_site_distant.AjouterParam("@art_famille", drArticle["art_famille"]);
-                        bd_site_distant.AjouterParam("@art_fournisseur", 1);
+                        bd_site_distant.AjouterParam("@art_fournisseur", numero_fournisseur_habitat);
                         bd_site_distant.AjouterParam("@art_id", art_auto);
 
                         if (art_remise)

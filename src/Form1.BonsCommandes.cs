@@ -556,7 +556,7 @@ namespace Transfert_habitat
                         {
                             #region investigations                            
                                  // 10/07/2020: Attention, vu que la relation est articles de Habitat liée à article de Distant Client on prend le champ art_fournisseur
-                                if(row2.Field<Nullable<int>>("art_fournisseur") == 1)
+                                if(row2.Field<Nullable<int>>("art_fournisseur") == numero_fournisseur_habitat)
                                  {
                                     int bcID = bonCommID.Value;
                                     string libelleart = CheckNull(row2["ebc_libelle"].ToString());

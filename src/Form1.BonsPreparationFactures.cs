@@ -387,7 +387,7 @@ namespace Transfert_habitat
                                 "values(@fa_id, @fa_fournisseur, @fa_date_facture, @fa_date_saisie, @fa_total_ht, @fa_total_tva, @fa_doc, @fa_util, @fa_ref_fac, @fa_enregistrement, @fa_stock, @fa_tva)";
                             bd_site_distant.Cmd.CommandText = create_fa_ref_fac;
                             bd_site_distant.AjouterParam("@fa_id", fa_id);
-                            bd_site_distant.AjouterParam("@fa_fournisseur", 1); // Fournissur en dur
+                            bd_site_distant.AjouterParam("@fa_fournisseur", numero_fournisseur_habitat);
                             bd_site_distant.AjouterParam("@fa_date_facture", dr["fv_date"]);
                             bd_site_distant.AjouterParam("@fa_date_saisie", DateTime.Today);
                             bd_site_distant.AjouterParam("@fa_total_ht", total_ht);

@@ -156,10 +156,10 @@ namespace Transfert_habitat
                 if (dt != null && dt.Rows.Count > 0)
                 {
                     // True only if the order has at least one line and no line's article has
-                    // supplier 1. A null supplier counts as different from 1. An empty order
+                    // the Habitat supplier. A null supplier counts as different. An empty order
                     // returns false. Lines whose article is missing from the article table are
                     // dropped by the JOIN.
-                    return dt.AsEnumerable().All(r => r.Field<int?>("art_fournisseur") != 1);
+                    return dt.AsEnumerable().All(r => r.Field<int?>("art_fournisseur") != numero_fournisseur_habitat);
                 }
                 return false;
             }

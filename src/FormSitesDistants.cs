@@ -342,9 +342,8 @@ namespace Transfert_habitat
         {
             try
             {
-                // Index 0 is cbxActif, the first designer column, because DisplayIndex only
-                // changes where a column is shown.
-                if (e.ColumnIndex == 0)
+                // DisplayIndex only changes where cbxActif is shown, not its index.
+                if (e.ColumnIndex == dataGridView1.Columns["cbxActif"].Index)
                 {
                     DataGridViewRow clickedRow = dataGridView1.Rows[e.RowIndex];
                     // A click leaves the TrueValue or FalseValue ("O", "N") on Windows and a bool
