@@ -68,14 +68,14 @@ namespace Transfert_habitat
                     if (!Tous_elems_fournisseur_different_de_habitat(bd_site_distant, row["bc_id"].ToString()))//Il y a des articles liés au site habitat dans le bon de commande ==> transfer nécessaire
                     {
                         // 10/07/2020: Recherche du bon de commande d'origine dans la BD Habitat: utiliser cci_bc_origine
-                        string query2 = String.Format("SELECT * FROM client_client_info WHERE cci_client = {0} and cci_bc_origine = {1}", num_cli, row["bc_id"]);
-                        DataTable dt2 = new DataTable();
+                        string queryBonCommande = String.Format("SELECT * FROM client_client_info WHERE cci_client = {0} and cci_bc_origine = {1}", num_cli, row["bc_id"]);
+                        DataTable dtCciOrigine = new DataTable();
 
                         try
                         {
-                            bd_habitat.Cmd.CommandText = query2;
+                            bd_habitat.Cmd.CommandText = queryBonCommande;
                             bd_habitat.DataAdapter.SelectCommand = bd_habitat.Cmd;
-                            bd_habitat.DataAdapter.Fill(dt2);
+                            bd_habitat.DataAdapter.Fill(dtCciOrigine);
                         }
                         catch (Exception ex)
                         {
@@ -84,9 +84,9 @@ namespace Transfert_habitat
                         }
 
                         // 10/07/2020: Recherche du bon de commande d'origine dans la BD Habitat
-                        bool bon_commande_origine_existe = ((dt2 != null) && (dt2.Rows.Count > 0));
+                        bool bon_commande_origine_existe = ((dtCciOrigine != null) && (dtCciOrigine.Rows.Count > 0));
 
-                        // dt2 ne renvoie rien, il faut donc créer le bcID.
+                        // dtCciOrigine ne renvoie rien, il faut donc créer le bcID.
                         int? bonCommID = null;
                         // No mapping row means the order was never transferred, so a fresh habitat
                         // id is taken. A null id means GetNewBonCommandeID failed, and its message
@@ -98,9 +98,9 @@ namespace Transfert_habitat
                             if (bonCommID == null)
                                 throw new Exception(this.statut_transfert);
 
-                            query2 = "INSERT INTO bon_commande (bc_id,bc_date,bc_cli,bc_util,bc_date_valid,bc_poste,bc_vendeur,bc_date_liv,bc_etat) values (@bc_id, @bc_date, @bc_cli, @bc_util, @bc_date_valid, @bc_poste, @bc_vendeur, @bc_date_liv, @bc_etat)";
+                            queryBonCommande = "INSERT INTO bon_commande (bc_id,bc_date,bc_cli,bc_util,bc_date_valid,bc_poste,bc_vendeur,bc_date_liv,bc_etat) values (@bc_id, @bc_date, @bc_cli, @bc_util, @bc_date_valid, @bc_poste, @bc_vendeur, @bc_date_liv, @bc_etat)";
 
-                            bd_habitat.Cmd.CommandText = query2;
+                            bd_habitat.Cmd.CommandText = queryBonCommande;
 
                             bd_habitat.AjouterParam("@bc_id", bonCommID);
                             bd_habitat.AjouterParam("@bc_date", row["bc_date"]);
@@ -136,16 +136,16 @@ namespace Transfert_habitat
                             // The habitat id comes from the mapping row, not from the remote
                             // bc_id. The two numbering schemes differ, and cci_bc_origine holds
                             // the remote one.
-                            bonCommID = Convert.ToInt32(dt2.Rows[0]["cci_bc"]);
+                            bonCommID = Convert.ToInt32(dtCciOrigine.Rows[0]["cci_bc"]);
 
                             // bc_id is set to the same value used in the WHERE clause, so the key
                             // of the row does not change.
-                            query2 = "UPDATE bon_commande SET bc_id = @bc_id, bc_date = @bc_date, bc_cli = @bc_cli, bc_util = @bc_util, " +
+                            queryBonCommande = "UPDATE bon_commande SET bc_id = @bc_id, bc_date = @bc_date, bc_cli = @bc_cli, bc_util = @bc_util, " +
                                                                 "bc_date_valid = @bc_date_valid, bc_poste = @bc_poste, bc_vendeur = @bc_vendeur, " +
                                                                 "bc_date_liv = @bc_date_liv, bc_etat = @bc_etat " +
                                         "WHERE bc_id = @bc_id";
 
-                            bd_habitat.Cmd.CommandText = query2;
+                            bd_habitat.Cmd.CommandText = queryBonCommande;
 
                             // 10/07/2020: Utiliser bonCommID pour tous les bc_id (aussi dans le point WHERE)
                             bd_habitat.AjouterParam("@bc_id", bonCommID);
@@ -186,8 +186,8 @@ namespace Transfert_habitat
                         decimal montantHTTotalBonDeCommande = 0;
                         decimal montantTVATotalBonDeCommande = 0;
 
-                        DataTable dt3 = new DataTable();
-                        string query3 = "SELECT elem_bon_commande.*, asf.*, article.art_fournisseur, ra_ref FROM elem_bon_commande " +
+                        DataTable dtElemsBonCommande = new DataTable();
+                        string queryElemsBonCommande = "SELECT elem_bon_commande.*, asf.*, article.art_fournisseur, ra_ref FROM elem_bon_commande " +
                                         "JOIN article ON article.art_id = elem_bon_commande.ebc_art " +
                                         // one reference per article, so that each line is read once
                                         "JOIN ref_article on ra_art = ebc_art AND ra_id = (SELECT MIN(r.ra_id) FROM ref_article r WHERE r.ra_art = ebc_art) " +
@@ -196,9 +196,9 @@ namespace Transfert_habitat
 
                         try
                         {
-                            bd_site_distant.Cmd.CommandText = query3;
+                            bd_site_distant.Cmd.CommandText = queryElemsBonCommande;
                             bd_site_distant.DataAdapter.SelectCommand = bd_site_distant.Cmd;
-                            bd_site_distant.DataAdapter.Fill(dt3);
+                            bd_site_distant.DataAdapter.Fill(dtElemsBonCommande);
                         }
                         catch (Exception ex)
                         {
@@ -206,13 +206,13 @@ namespace Transfert_habitat
                             throw ex;
                         }
 
-                        foreach (DataRow row2 in dt3.Rows) //Pour chaque element de ce bon de commande, cumuler les montants HT, TVA et TTC du bon 
+                        foreach (DataRow drElem in dtElemsBonCommande.Rows) //Pour chaque element de ce bon de commande, cumuler les montants HT, TVA et TTC du bon 
                         {
                             decimal montantHTElem;
                             decimal montantTVAElem;
                             // The amounts are parsed with the current culture. One unreadable HT
                             // or TVA value aborts the transfer of all orders.
-                            if (Decimal.TryParse(row2["ebc_ht"].ToString(), out montantHTElem) && Decimal.TryParse(row2["ebc_tva"].ToString(), out montantTVAElem))
+                            if (Decimal.TryParse(drElem["ebc_ht"].ToString(), out montantHTElem) && Decimal.TryParse(drElem["ebc_tva"].ToString(), out montantTVAElem))
                             {
                                 montantHTTotalBonDeCommande += montantHTElem;
                                 montantTVATotalBonDeCommande += montantTVAElem;
@@ -220,22 +220,22 @@ namespace Transfert_habitat
                             }
                             else
                             {
-                                throw new Exception("Calcul de montant de bon de commande n° " + row["bc_id"] + ". Impossible de récupérer le montant ht et tva de elem_bon_commande ebc_libelle: " + row2["ebc_libelle"]);
+                                throw new Exception("Calcul de montant de bon de commande n° " + row["bc_id"] + ". Impossible de récupérer le montant ht et tva de elem_bon_commande ebc_libelle: " + drElem["ebc_libelle"]);
                             }
                         }
 
                         // Verifier que la personne liée au client du bon de commande existe, correspondant au bon de commande d'origine du site fournisseur
-                        DataTable dt4 = new DataTable();
+                        DataTable dtPersonne = new DataTable();
                         DataRow rowExistePersonne = null;
                         // The remote customer is reached through client_credit. Only the first
                         // person found is used.
-                        string query4 = "SELECT * FROM personne where pers_id " +
+                        string queryPersonne = "SELECT * FROM personne where pers_id " +
                                         string.Format("in (SELECT cc_pers from client_credit where cc_id = {0})", row["bc_cli"]);
                         try
                         {
-                            bd_site_distant.Cmd.CommandText = query4;
+                            bd_site_distant.Cmd.CommandText = queryPersonne;
                             bd_site_distant.DataAdapter.SelectCommand = bd_site_distant.Cmd;
-                            bd_site_distant.DataAdapter.Fill(dt4);
+                            bd_site_distant.DataAdapter.Fill(dtPersonne);
                             
                         }
                         catch (Exception ex)
@@ -246,13 +246,13 @@ namespace Transfert_habitat
 
                         // An order with no linked person cannot be transferred, so the run stops
                         // here.
-                        if (dt4 == null || dt4.Rows.Count <= 0)
+                        if (dtPersonne == null || dtPersonne.Rows.Count <= 0)
                         {
                             statut_transfert = "Impossible de retrouver la ligne PERSONNE lié au bon de commande n° " + row["bc_id"];
                             throw new Exception(statut_transfert);
                         }
  
-                        rowExistePersonne = dt4.Rows[0];
+                        rowExistePersonne = dtPersonne.Rows[0];
 
                         // Nouvelle personne pour le transfert
                         Nullable<int> pers_id = GetNewPersID(bd_habitat);
@@ -260,14 +260,14 @@ namespace Transfert_habitat
                             throw new Exception(this.statut_transfert);
 
                         // Verifier que les infos_bon_commdande existent pour le bon de commdande d'origine
-                        DataTable dt9 = new DataTable();
-                        DataRow row5 = null;
-                        string query5 = string.Format("SELECT * FROM info_compl_bon_commande_habitat WHERE icbc_bon = {0}", row["bc_id"]);
+                        DataTable dtInfoCompl = new DataTable();
+                        DataRow drInfoCompl = null;
+                        string queryInfoCompl = string.Format("SELECT * FROM info_compl_bon_commande_habitat WHERE icbc_bon = {0}", row["bc_id"]);
                         try
                         {
-                            bd_site_distant.Cmd.CommandText = query5;
+                            bd_site_distant.Cmd.CommandText = queryInfoCompl;
                             bd_site_distant.DataAdapter.SelectCommand = bd_site_distant.Cmd;
-                            bd_site_distant.DataAdapter.Fill(dt9);
+                            bd_site_distant.DataAdapter.Fill(dtInfoCompl);
 
                         }
                         catch (Exception ex)
@@ -279,34 +279,34 @@ namespace Transfert_habitat
                         // Every transferred order must have its info_compl_bon_commande_habitat
                         // row. It supplies the delivery address, the salesman, the invoice and the
                         // closed state.
-                        if (dt9 == null || dt9.Rows.Count <= 0)
+                        if (dtInfoCompl == null || dtInfoCompl.Rows.Count <= 0)
                         {
                             statut_transfert = "ERREUR.\n\nImpossible de retrouver la ligne info compl bon commande lié au bon de commande n° " + row["bc_id"] + ".";
                             throw new Exception(statut_transfert);
                         }
 
                         // Vérifier la prescénce de adresse livraison différente
-                        row5 = dt9.Rows[0];
-                        if (row5 != null)
+                        drInfoCompl = dtInfoCompl.Rows[0];
+                        if (drInfoCompl != null)
                         {
                             // When a separate delivery person is set, their name, first name,
                             // address lines, postal code and BDIS overwrite the customer's values.
                             // This only changes the in-memory row that is copied to habitat;
                             // phone, email and birth date stay those of the customer.
-                            var persLivID = row5["icbc_adr_livr"].ToString();
+                            var persLivID = drInfoCompl["icbc_adr_livr"].ToString();
                             // Modifier l'adresse de livraison
                             if(!String.IsNullOrEmpty(persLivID))
                             {
-                                string query7 = "SELECT * FROM personne WHERE pers_id = @pers_id";                            
-                                DataTable dt7 = new DataTable();
-                                bd_site_distant.Cmd.CommandText = query7;
+                                string queryPersLiv = "SELECT * FROM personne WHERE pers_id = @pers_id";                            
+                                DataTable dtPersLiv = new DataTable();
+                                bd_site_distant.Cmd.CommandText = queryPersLiv;
                                 bd_site_distant.DataAdapter.SelectCommand = bd_site_distant.Cmd;
                                 bd_site_distant.AjouterParam("@pers_id", persLivID);
-                                bd_site_distant.DataAdapter.Fill(dt7);              
+                                bd_site_distant.DataAdapter.Fill(dtPersLiv);              
 
-                                if (dt7 != null && dt7.Rows.Count > 0)
+                                if (dtPersLiv != null && dtPersLiv.Rows.Count > 0)
                                 {
-                                    DataRow rowPersLiv = dt7.Rows[0];
+                                    DataRow rowPersLiv = dtPersLiv.Rows[0];
                                     rowExistePersonne["pers_nom"] = rowPersLiv["pers_nom"];
                                     rowExistePersonne["pers_prenom"] = rowPersLiv["pers_prenom"];
                                     rowExistePersonne["pers_adr1"] = rowPersLiv["pers_adr1"];
@@ -325,9 +325,9 @@ namespace Transfert_habitat
                         // habitat person can be picked up and then overwritten. A NULL value
                         // coming from the remote side never matches a filled column. When several
                         // persons match, the first row returned is used.
-                        string query6 = "SELECT * FROM personne WHERE (pers_nom IS NULL OR pers_nom = @pers_nom) AND (pers_prenom IS NULL OR pers_prenom = @pers_prenom) AND (pers_tel IS NULL OR pers_tel = @pers_tel) AND (pers_adr1 IS NULL OR pers_adr1 = @pers_adr1) AND (pers_date_naiss IS NULL OR pers_date_naiss = @pers_date_naiss)";
-                        DataTable dt6 = new DataTable();
-                        bd_habitat.Cmd.CommandText = query6;
+                        string queryPersonneHabitat = "SELECT * FROM personne WHERE (pers_nom IS NULL OR pers_nom = @pers_nom) AND (pers_prenom IS NULL OR pers_prenom = @pers_prenom) AND (pers_tel IS NULL OR pers_tel = @pers_tel) AND (pers_adr1 IS NULL OR pers_adr1 = @pers_adr1) AND (pers_date_naiss IS NULL OR pers_date_naiss = @pers_date_naiss)";
+                        DataTable dtPersonneHabitat = new DataTable();
+                        bd_habitat.Cmd.CommandText = queryPersonneHabitat;
                         bd_habitat.DataAdapter.SelectCommand = bd_habitat.Cmd;
 
                         bd_habitat.AjouterParam("@pers_nom", rowExistePersonne["pers_nom"]);
@@ -336,12 +336,12 @@ namespace Transfert_habitat
                         bd_habitat.AjouterParam("@pers_adr1", rowExistePersonne["pers_adr1"]);
                         bd_habitat.AjouterParam("@pers_date_naiss", rowExistePersonne["pers_date_naiss"]);
 
-                        bd_habitat.DataAdapter.Fill(dt6);
+                        bd_habitat.DataAdapter.Fill(dtPersonneHabitat);
 
-                        DataRow row6 = null;
-                        if (dt6.Rows.Count > 0)
+                        DataRow drPersonneHabitat = null;
+                        if (dtPersonneHabitat.Rows.Count > 0)
                         {
-                            blnClientExiste = true; row6 = dt6.Rows[0];
+                            blnClientExiste = true; drPersonneHabitat = dtPersonneHabitat.Rows[0];
                         }
 
 
@@ -349,8 +349,8 @@ namespace Transfert_habitat
                         // copied field of the existing person with the remote values.
                         if (!blnClientExiste)
                         {                          
-                            string query8 = "INSERT INTO personne (pers_id,pers_nom,pers_prenom,pers_civ,pers_tel,pers_gsm,pers_fax,pers_email,pers_adr1,pers_adr2,pers_cpost,pers_BDIS,pers_pays,pers_date_naiss,pers_lieu_naiss,pers_effacer,pers_refus) values (@pers_id, @pers_nom, @pers_prenom, @pers_civ, @pers_tel, @pers_gsm, @pers_fax, @pers_email, @pers_adr1, @pers_adr2, @pers_cpost, @pers_BDIS, @pers_pays, @pers_date_naiss, @pers_lieu_naiss, @pers_effacer, @pers_refus)";
-                            bd_habitat.Cmd.CommandText = query8;
+                            string queryEcrirePersonne = "INSERT INTO personne (pers_id,pers_nom,pers_prenom,pers_civ,pers_tel,pers_gsm,pers_fax,pers_email,pers_adr1,pers_adr2,pers_cpost,pers_BDIS,pers_pays,pers_date_naiss,pers_lieu_naiss,pers_effacer,pers_refus) values (@pers_id, @pers_nom, @pers_prenom, @pers_civ, @pers_tel, @pers_gsm, @pers_fax, @pers_email, @pers_adr1, @pers_adr2, @pers_cpost, @pers_BDIS, @pers_pays, @pers_date_naiss, @pers_lieu_naiss, @pers_effacer, @pers_refus)";
+                            bd_habitat.Cmd.CommandText = queryEcrirePersonne;
                             bd_habitat.AjouterParam("@pers_id", pers_id);
                             bd_habitat.AjouterParam("@pers_nom", rowExistePersonne["pers_nom"]);
                             bd_habitat.AjouterParam("@pers_prenom", rowExistePersonne["pers_prenom"]);
@@ -377,11 +377,11 @@ namespace Transfert_habitat
                         else
                         {
                             // Ecrire les infos de la personne du distant dans habitat
-                            pers_id = Convert.ToInt32(row6["pers_id"]);
-                            String query8 = "UPDATE personne SET pers_nom = @pers_nom, pers_prenom = @pers_prenom, pers_civ = @pers_civ, pers_tel = @pers_tel, pers_gsm = @pers_gsm, " +
+                            pers_id = Convert.ToInt32(drPersonneHabitat["pers_id"]);
+                            String queryEcrirePersonne = "UPDATE personne SET pers_nom = @pers_nom, pers_prenom = @pers_prenom, pers_civ = @pers_civ, pers_tel = @pers_tel, pers_gsm = @pers_gsm, " +
                                              "pers_fax = @pers_fax, pers_email = @pers_email, pers_adr1 = @pers_adr1, pers_adr2 = @pers_adr2, pers_cpost = @pers_cpost, pers_BDIS = @pers_BDIS, pers_pays = @pers_pays, pers_date_naiss = @pers_date_naiss, pers_lieu_naiss = @pers_lieu_naiss, pers_effacer = @pers_effacer, pers_refus = @pers_refus " +
                                             "WHERE pers_id = @pers_id";
-                            bd_habitat.Cmd.CommandText = query8;
+                            bd_habitat.Cmd.CommandText = queryEcrirePersonne;
                             bd_habitat.AjouterParam("@pers_id", pers_id);
                             bd_habitat.AjouterParam("@pers_nom", rowExistePersonne["pers_nom"]);
                             bd_habitat.AjouterParam("@pers_prenom", rowExistePersonne["pers_prenom"]);
@@ -405,16 +405,16 @@ namespace Transfert_habitat
                         }
                         // vérifier si l'addresse de livraison du client existe
                         // 10/07/2020: Ce test est valable que le client existe ou pas. 
-                        string query9 = string.Format("SELECT * FROM adresse_livraison_client WHERE adrl_cli = {0} and adrl_pers = {1}", num_cli, pers_id);
-                        DataTable dt9_10 = new DataTable();
-                        bd_habitat.Cmd.CommandText = query9;
+                        string queryAdresseLivraison = string.Format("SELECT * FROM adresse_livraison_client WHERE adrl_cli = {0} and adrl_pers = {1}", num_cli, pers_id);
+                        DataTable dtAdresseLivraison = new DataTable();
+                        bd_habitat.Cmd.CommandText = queryAdresseLivraison;
                         bd_habitat.DataAdapter.SelectCommand = bd_habitat.Cmd;
-                        bd_habitat.DataAdapter.Fill(dt9_10);
+                        bd_habitat.DataAdapter.Fill(dtAdresseLivraison);
 
-                        if (dt9_10 == null || dt9_10.Rows.Count <= 0)
+                        if (dtAdresseLivraison == null || dtAdresseLivraison.Rows.Count <= 0)
                         {
-                            string query10 = "INSERT INTO adresse_livraison_client(adrl_cli, adrl_pers) values (@adrl_cli, @adrl_pers)";
-                            bd_habitat.Cmd.CommandText = query10;
+                            string queryCreerAdresseLivraison = "INSERT INTO adresse_livraison_client(adrl_cli, adrl_pers) values (@adrl_cli, @adrl_pers)";
+                            bd_habitat.Cmd.CommandText = queryCreerAdresseLivraison;
 
                             bd_habitat.AjouterParam("@adrl_cli", num_cli);
                             bd_habitat.AjouterParam("@adrl_pers", pers_id);
@@ -426,34 +426,34 @@ namespace Transfert_habitat
 
                         // récupérer le libellé du vendeur basé sur commercial id
                         string cm_vendeur_libelle = "";
-                        DataTable dt9_12 = new DataTable();
-                        string query9_12 = "select vend_libelle from vendeur v join commercial c on v.vend_id = c.cm_vendeur where c.cm_id = @cm_id";
+                        DataTable dtVendeur = new DataTable();
+                        string queryVendeur = "select vend_libelle from vendeur v join commercial c on v.vend_id = c.cm_vendeur where c.cm_id = @cm_id";
 
-                        bd_site_distant.Cmd.CommandText = query9_12;
+                        bd_site_distant.Cmd.CommandText = queryVendeur;
                         bd_site_distant.DataAdapter.SelectCommand = bd_site_distant.Cmd;
                         // The salesman is read from the info row, not from the order. Its vendor
                         // label, not an id, is what client_client_info stores.
-                        bd_site_distant.AjouterParam("@cm_id", row5["icbc_commercial"]);
+                        bd_site_distant.AjouterParam("@cm_id", drInfoCompl["icbc_commercial"]);
 
-                        bd_site_distant.DataAdapter.Fill(dt9_12);
+                        bd_site_distant.DataAdapter.Fill(dtVendeur);
 
                         // A salesman without a vendor label stops the transfer.
-                        if (dt9_12 == null || dt9_12.Rows.Count <= 0)
+                        if (dtVendeur == null || dtVendeur.Rows.Count <= 0)
                         {
-                            statut_transfert = string.Format("ERREUR.\nImpossible de récupérer le libellé vendeur du commercial n° {0}.", row5["icbc_commercial"]);
+                            statut_transfert = string.Format("ERREUR.\nImpossible de récupérer le libellé vendeur du commercial n° {0}.", drInfoCompl["icbc_commercial"]);
                             throw new Exception(statut_transfert);
                         }
 
-                        cm_vendeur_libelle = dt9_12.Rows[0]["vend_libelle"].ToString();
+                        cm_vendeur_libelle = dtVendeur.Rows[0]["vend_libelle"].ToString();
 
                         // This looks for the exact mapping of client, remote order and habitat
                         // order. The amounts and states are then refreshed on every run.
-                        string query11 = "SELECT * FROM client_client_info WHERE cci_client = @cci_client and cci_bc_origine = @cci_bc_origine and cci_bc = @cci_bc";
-                        DataTable dt11 = new DataTable();
+                        string queryCci = "SELECT * FROM client_client_info WHERE cci_client = @cci_client and cci_bc_origine = @cci_bc_origine and cci_bc = @cci_bc";
+                        DataTable dtCci = new DataTable();
 
-                        DataRow row7 = null;
+                        DataRow drCci = null;
 
-                        bd_habitat.Cmd.CommandText = query11;
+                        bd_habitat.Cmd.CommandText = queryCci;
                         bd_habitat.DataAdapter.SelectCommand = bd_habitat.Cmd;
                         bd_habitat.AjouterParam("@cci_client", num_cli);
                         bd_habitat.AjouterParam("@cci_bc_origine", row["bc_id"]);
@@ -461,7 +461,7 @@ namespace Transfert_habitat
 
                         try 
                         {
-                            bd_habitat.DataAdapter.Fill(dt11);
+                            bd_habitat.DataAdapter.Fill(dtCci);
                         }
                         catch (Exception ex)
                         {
@@ -469,24 +469,24 @@ namespace Transfert_habitat
                             throw ex;
                         }
                     
-                        bool blnExisteClientClientIndo = false;
-                        if (dt11 == null || dt11.Rows.Count <= 0)
-                            blnExisteClientClientIndo = false;
+                        bool blnExisteClientClientInfo = false;
+                        if (dtCci == null || dtCci.Rows.Count <= 0)
+                            blnExisteClientClientInfo = false;
                         else
                         {
-                            blnExisteClientClientIndo = true; row7 = dt11.Rows[0];
+                            blnExisteClientClientInfo = true; drCci = dtCci.Rows[0];
                         }
 
                         // This clears the command parameters before the mapping insert or update
                         // reuses the shared command.
                         bd_habitat.Cmd.Parameters.Clear();
-                        if (!blnExisteClientClientIndo)
+                        if (!blnExisteClientClientInfo)
                         {
-                            string query9_14 = "INSERT INTO client_client_info " +
+                            string queryCreerCci = "INSERT INTO client_client_info " +
                                                 " (cci_client, cci_personne, cci_bc, cci_bc_origine, cci_mt_ttc, cci_commercial_origine, cci_mt_ht, cci_mt_tva, cci_fac_origine, cci_etat_BC) values" +
                                                 "(@cci_client, @cci_personne, @cci_bc, @cci_bc_origine, @cci_mt_ttc, @cci_commercial_origine, @cci_mt_ht, @cci_mt_tva, @cci_fac_origine, @cci_etat_BC)";
 
-                            bd_habitat.Cmd.CommandText = query9_14;
+                            bd_habitat.Cmd.CommandText = queryCreerCci;
 
                             bd_habitat.AjouterParam("@cci_client", num_cli);
                             bd_habitat.AjouterParam("@cci_personne", pers_id);
@@ -496,8 +496,8 @@ namespace Transfert_habitat
                             bd_habitat.AjouterParam("@cci_commercial_origine", cm_vendeur_libelle);
                             bd_habitat.AjouterParam("@cci_mt_ht", montantHTTotalBonDeCommande);
                             bd_habitat.AjouterParam("@cci_mt_tva", montantTVATotalBonDeCommande);
-                            bd_habitat.AjouterParam("@cci_fac_origine", row5["icbc_facture"]);
-                            bd_habitat.AjouterParam("@cci_etat_BC", row5["icbc_cloture"]);
+                            bd_habitat.AjouterParam("@cci_fac_origine", drInfoCompl["icbc_facture"]);
+                            bd_habitat.AjouterParam("@cci_etat_BC", drInfoCompl["icbc_cloture"]);
 
                             try
                             {
@@ -515,19 +515,19 @@ namespace Transfert_habitat
                         { // mise à jour de client_client_info
                             // The update is keyed on the values read back from the found mapping
                             // row.
-                            string query12 = "UPDATE client_client_info SET cci_mt_ttc = @cci_mt_ttc, cci_commercial_origine = @cci_commercial_origine, cci_mt_ht = @cci_mt_ht," +
+                            string queryMajCci = "UPDATE client_client_info SET cci_mt_ttc = @cci_mt_ttc, cci_commercial_origine = @cci_commercial_origine, cci_mt_ht = @cci_mt_ht," +
                                               " cci_mt_tva = @cci_mt_tva, cci_fac_origine = @cci_fac_origine, cci_etat_BC = @cci_etat_BC " +
                                               "WHERE cci_bc = @cci_bc and cci_bc_origine = @cci_bc_origine";
-                            bd_habitat.Cmd.CommandText = query12;
+                            bd_habitat.Cmd.CommandText = queryMajCci;
 
                             bd_habitat.AjouterParam("@cci_mt_ttc", montantTTCTotalBonDeCommande);
                             bd_habitat.AjouterParam("@cci_commercial_origine", cm_vendeur_libelle);
                             bd_habitat.AjouterParam("@cci_mt_ht", montantHTTotalBonDeCommande);
                             bd_habitat.AjouterParam("@cci_mt_tva", montantTVATotalBonDeCommande);
-                            bd_habitat.AjouterParam("@cci_fac_origine", row5["icbc_facture"]);
-                            bd_habitat.AjouterParam("@cci_etat_BC", row5["icbc_cloture"]);
-                            bd_habitat.AjouterParam("@cci_bc", row7["cci_bc"]);
-                            bd_habitat.AjouterParam("@cci_bc_origine", row7["cci_bc_origine"]);
+                            bd_habitat.AjouterParam("@cci_fac_origine", drInfoCompl["icbc_facture"]);
+                            bd_habitat.AjouterParam("@cci_etat_BC", drInfoCompl["icbc_cloture"]);
+                            bd_habitat.AjouterParam("@cci_bc", drCci["cci_bc"]);
+                            bd_habitat.AjouterParam("@cci_bc_origine", drCci["cci_bc_origine"]);
 
                             try
                             {
@@ -545,40 +545,39 @@ namespace Transfert_habitat
                         // écrire elements de ce bon de commande                               
 
                         // supprimer d'abord les elements existants des éléments correspondants au bc_id déjà existants
-                        string query15 = string.Format("DELETE FROM elem_bon_commande WHERE ebc_bc = {0}", bonCommID);
-                        bd_habitat.Cmd.CommandText = query15;
+                        string querySupprElems = string.Format("DELETE FROM elem_bon_commande WHERE ebc_bc = {0}", bonCommID);
+                        bd_habitat.Cmd.CommandText = querySupprElems;
                         bd_habitat.Cmd.ExecuteNonQuery();
 
                         Ecrire_journal(string.Format(@"- suppression elem_bon_commande => bon commande id: {0}, id origine: {1}", bonCommID, row["bc_id"]));
                         bool log_STransfertartNonSync = false;
                         STransfertartNonSyncInfo += "\nBon commande => id d'origine n° " + row["bc_id"].ToString();
-                        foreach (DataRow row2 in dt3.Rows)
+                        foreach (DataRow drElem in dtElemsBonCommande.Rows)
                         {
-                            #region investigations                            
                                  // 10/07/2020: Attention, vu que la relation est articles de Habitat liée à article de Distant Client on prend le champ art_fournisseur
-                                if(row2.Field<Nullable<int>>("art_fournisseur") == numero_fournisseur_habitat)
+                                if(drElem.Field<Nullable<int>>("art_fournisseur") == numero_fournisseur_habitat)
                                  {
                                     int bcID = bonCommID.Value;
-                                    string libelleart = CheckNull(row2["ebc_libelle"].ToString());
+                                    string libelleart = CheckNull(drElem["ebc_libelle"].ToString());
 
                                     // 19/04/2019: Faut chercher l'article du site Distant Client à Habitat, avec la relation articles de Habitat liée à article de Distant Client
-                                    Nullable<int> idart = CorrespondanceArtID(row2["ebc_art"].ToString(), bd_habitat, bd_site_distant);
+                                    Nullable<int> idart = CorrespondanceArtID(drElem["ebc_art"].ToString(), bd_habitat, bd_site_distant);
                                     // An article with no habitat match is added to the warning
                                     // text with all its remote references. The line is then
                                     // skipped, and the order is still transferred without it.
                                     if (idart == null)
                                     {
                                         log_STransfertartNonSync = true;
-                                        DataTable dtr = GetRefArticle(row2["ebc_art"].ToString(), bd_site_distant);
+                                        DataTable dtRefs = GetRefArticle(drElem["ebc_art"].ToString(), bd_site_distant);
                                         STransfertartNonSyncInfo += "\n- " + libelleart;
-                                        foreach (DataRow rowr in dtr.Rows)
+                                        foreach (DataRow drRef in dtRefs.Rows)
                                         {
-                                            STransfertartNonSyncInfo += "\nref: " + rowr["ra_ref"].ToString();
+                                            STransfertartNonSyncInfo += "\nref: " + drRef["ra_ref"].ToString();
                                         }
                                         STransfertartNonSyncInfo += "\n";
                                         continue;
                                     }
-                                    string refart = CheckNull(row2["ebc_ref"].ToString());
+                                    string refart = CheckNull(drElem["ebc_ref"].ToString());
                                     if (!String.IsNullOrEmpty(libelleart) && libelleart != "NULL")
                                     {
                                         if (libelleart.Contains("'"))
@@ -588,29 +587,29 @@ namespace Transfert_habitat
                                         }
                                         libelleart = "'" + libelleart + "'";
                                     }
-                                    string famille = CheckNull(row2["ebc_famille"].ToString());
+                                    string famille = CheckNull(drElem["ebc_famille"].ToString());
                                     // 21/02/2019: Utilise le même formatage de decimal dans word, attention ici CultureInfo il faut & pas virgule (,)
-                                    string qte = CheckNull(FormatDecimal(row2["ebc_qte"].ToString()));
-                                    string montantht = CheckNull(FormatDecimal(row2["ebc_pruht"].ToString()));
+                                    string qte = CheckNull(FormatDecimal(drElem["ebc_qte"].ToString()));
+                                    string montantht = CheckNull(FormatDecimal(drElem["ebc_pruht"].ToString()));
 
                                     decimal prixTtc = 0;
                                     decimal prixHt = 0;
                                     int tva = 0;
 
-                                    string query9_17 = string.Format("SELECT art_pruht, art_puvttc, art_tva, art_famille from article WHERE art_id = {0}", idart);
-                                    DataTable dt9_17 = new DataTable();
-                                    bd_habitat.Cmd.CommandText = query9_17;
+                                    string queryArticleHabitat = string.Format("SELECT art_pruht, art_puvttc, art_tva, art_famille from article WHERE art_id = {0}", idart);
+                                    DataTable dtArticleHabitat = new DataTable();
+                                    bd_habitat.Cmd.CommandText = queryArticleHabitat;
                                     bd_habitat.DataAdapter.SelectCommand = bd_habitat.Cmd;
-                                    bd_habitat.DataAdapter.Fill(dt9_17);
+                                    bd_habitat.DataAdapter.Fill(dtArticleHabitat);
 
-                                    if ((dt9_17 != null) && (dt9_17.Rows.Count > 0))
+                                    if ((dtArticleHabitat != null) && (dtArticleHabitat.Rows.Count > 0))
                                     {
                                         // Prices and the VAT code come from the habitat article,
                                         // not from the remote line. A habitat article that cannot
                                         // be read stops the run.
-                                        prixHt = Convert.ToDecimal(dt9_17.Rows[0]["art_pruht"].ToString());
-                                        prixTtc = Convert.ToDecimal(dt9_17.Rows[0]["art_puvttc"].ToString());
-                                        tva = Convert.ToInt32(dt9_17.Rows[0]["art_tva"].ToString());
+                                        prixHt = Convert.ToDecimal(dtArticleHabitat.Rows[0]["art_pruht"].ToString());
+                                        prixTtc = Convert.ToDecimal(dtArticleHabitat.Rows[0]["art_puvttc"].ToString());
+                                        tva = Convert.ToInt32(dtArticleHabitat.Rows[0]["art_tva"].ToString());
                                     }
                                     else
                                     {
@@ -618,8 +617,8 @@ namespace Transfert_habitat
                                         throw new Exception(statut_transfert);
                                     }
 
-                                    string query9_18 = string.Format("SELECT tva_taux from tva WHERE tva_id = '{0}'", tva);
-                                    bd_site_distant.Cmd.CommandText = query9_18;
+                                    string queryTauxTva = string.Format("SELECT tva_taux from tva WHERE tva_id = '{0}'", tva);
+                                    bd_site_distant.Cmd.CommandText = queryTauxTva;
                                     decimal taux = Convert.ToDecimal(bd_site_distant.Cmd.ExecuteScalar());
 
                                     //Recup du prix remisé (On passe forcément par la famille, dans le cas d'article pas en famille, on aura la remisre 00)
@@ -629,7 +628,7 @@ namespace Transfert_habitat
                                     // and family, is multiplied by the remote quantity. The
                                     // quantity is parsed with the invariant culture. For example,
                                     // 12.50 × 4 gives 50.00.
-                                    montantHT = RecupPrixRemiseHT(idart.ToString(), row2["asf_sous_fam"].ToString(), famille, bd_habitat, prixTtc, prixHt, tva.ToString(), row2["ra_ref"].ToString(), ref estremise, bonCommID) * Decimal.Parse(FormatDecimal(row2["ebc_qte"].ToString()), CultureInfo.InvariantCulture);
+                                    montantHT = RecupPrixRemiseHT(idart.ToString(), drElem["asf_sous_fam"].ToString(), famille, bd_habitat, prixTtc, prixHt, tva.ToString(), drElem["ra_ref"].ToString(), ref estremise, bonCommID) * Decimal.Parse(FormatDecimal(drElem["ebc_qte"].ToString()), CultureInfo.InvariantCulture);
 
                                     // The rate is looked up in the in-memory dt_tva table by the
                                     // habitat VAT code. The query just above runs against the
@@ -639,28 +638,28 @@ namespace Transfert_habitat
                                     // gives 10.00, 33.33 at 5.5 gives 1.83, and 0.125 gives 0.13.
                                     decimal montantTVAFaite = Math.Round(((montantHT * TVA) / 100), 2, MidpointRounding.AwayFromZero);
 
-                                    string query9_19 = "INSERT INTO elem_bon_commande " +
+                                    string queryCreerElem = "INSERT INTO elem_bon_commande " +
                                                         " (ebc_bc, ebc_ligne, ebc_art, ebc_ref, ebc_libelle, ebc_famille, ebc_qte, ebc_pruht, ebc_ht, ebc_tva, ebc_remise, ebc_ctva, ebc_colis) values" +
                                                         "(@ebc_bc,@ebc_ligne, @ebc_art, @ebc_ref, @ebc_libelle, @ebc_famille, @ebc_qte, @ebc_pruht, @ebc_ht, @ebc_tva, @ebc_remise, @ebc_ctva, @ebc_colis)";
 
-                                    bd_habitat.Cmd.CommandText = query9_19;
+                                    bd_habitat.Cmd.CommandText = queryCreerElem;
 
                                     bd_habitat.AjouterParam("@ebc_bc", bcID);
-                                    bd_habitat.AjouterParam("@ebc_ligne", row2["ebc_ligne"]);
+                                    bd_habitat.AjouterParam("@ebc_ligne", drElem["ebc_ligne"]);
                                     bd_habitat.AjouterParam("@ebc_art", idart);
-                                    bd_habitat.AjouterParam("@ebc_ref", row2["ebc_ref"]);
-                                    bd_habitat.AjouterParam("@ebc_libelle", row2["ebc_libelle"]);
-                                    bd_habitat.AjouterParam("@ebc_famille", dt9_17.Rows[0]["art_famille"]);
-                                    bd_habitat.AjouterParam("@ebc_qte", row2["ebc_qte"]);
+                                    bd_habitat.AjouterParam("@ebc_ref", drElem["ebc_ref"]);
+                                    bd_habitat.AjouterParam("@ebc_libelle", drElem["ebc_libelle"]);
+                                    bd_habitat.AjouterParam("@ebc_famille", dtArticleHabitat.Rows[0]["art_famille"]);
+                                    bd_habitat.AjouterParam("@ebc_qte", drElem["ebc_qte"]);
                                     // The stored unit price is the habitat catalogue price. The
                                     // discount is already included in ebc_ht, which is why
                                     // ebc_remise is written as 0.
-                                    bd_habitat.AjouterParam("@ebc_pruht", dt9_17.Rows[0]["art_pruht"]);
+                                    bd_habitat.AjouterParam("@ebc_pruht", dtArticleHabitat.Rows[0]["art_pruht"]);
                                     bd_habitat.AjouterParam("@ebc_ht", montantHT);
                                     bd_habitat.AjouterParam("@ebc_tva", montantTVAFaite);
                                     bd_habitat.AjouterParam("@ebc_remise", 0);
-                                    bd_habitat.AjouterParam("@ebc_ctva", dt9_17.Rows[0]["art_tva"]);
-                                    bd_habitat.AjouterParam("@ebc_colis", row2["ebc_colis"]);
+                                    bd_habitat.AjouterParam("@ebc_ctva", dtArticleHabitat.Rows[0]["art_tva"]);
+                                    bd_habitat.AjouterParam("@ebc_colis", drElem["ebc_colis"]);
 
 
                                     try
@@ -675,7 +674,6 @@ namespace Transfert_habitat
 
                                     Ecrire_journal(string.Format(@"- création elem bon commande => bon commande id: {0}, elem art: {1}", bonCommID, idart));
                                 }
-                            #endregion
                         }
 
                         // Only an order that had unmatched articles adds its text to the warning
@@ -687,23 +685,23 @@ namespace Transfert_habitat
                         STransfertartNonSyncInfo = "site client: " + drSiteDistant["ct_libelle"].ToString();
 
                         // supprimer tous les commentaires qui existent au niveau de commentaire_bon_commande correspondant au bon_commande bordereaux pour une éventuelle mise à jour pour les anciens bon de commandes dejà transférés
-                        string query20 = string.Format("DELETE FROM commentaire_bon_commande WHERE combc_bc = {0}", bonCommID);
-                        bd_habitat.Cmd.CommandText = query20;
+                        string querySupprCommentaires = string.Format("DELETE FROM commentaire_bon_commande WHERE combc_bc = {0}", bonCommID);
+                        bd_habitat.Cmd.CommandText = querySupprCommentaires;
                         bd_habitat.Cmd.ExecuteNonQuery();
 
                         Ecrire_journal(string.Format(@"- suppression commentaire_bon_commande => bon commande id: {0}, id origine: {1}", bonCommID, row["bc_id"]));
 
 
                         // remonter les commentaires de commande_bon_commande
-                        DataTable dt34 = new DataTable();
-                        string query34 = "SELECT * FROM commentaire_bon_commande " +
+                        DataTable dtCommentaires = new DataTable();
+                        string queryCommentaires = "SELECT * FROM commentaire_bon_commande " +
                                         string.Format("WHERE combc_bc = '{0}'", row["bc_id"]);
 
                         try
                         {
-                            bd_site_distant.Cmd.CommandText = query34;
+                            bd_site_distant.Cmd.CommandText = queryCommentaires;
                             bd_site_distant.DataAdapter.SelectCommand = bd_site_distant.Cmd;
-                            bd_site_distant.DataAdapter.Fill(dt34);
+                            bd_site_distant.DataAdapter.Fill(dtCommentaires);
                         }
                         catch (Exception ex)
                         {
@@ -713,17 +711,17 @@ namespace Transfert_habitat
 
                         // Each remote comment is inserted under the habitat order id, keeping its
                         // line number.
-                        foreach (DataRow row2 in dt34.Rows)
+                        foreach (DataRow drCommentaire in dtCommentaires.Rows)
                         {
                             int bcidInt = bonCommID.Value;
-                            string combc_ligne = CheckNull(row2["combc_ligne"].ToString());
-                            string combc_comm = CheckNull(row2["combc_comm"].ToString());
+                            string combc_ligne = CheckNull(drCommentaire["combc_ligne"].ToString());
+                            string combc_comm = CheckNull(drCommentaire["combc_comm"].ToString());
 
-                            string query35 = "INSERT INTO commentaire_bon_commande " +
+                            string queryCreerCommentaire = "INSERT INTO commentaire_bon_commande " +
                                                 " (combc_bc, combc_ligne, combc_comm) values" +
                                                 "(@combc_bc,@combc_ligne, @combc_comm)";
 
-                            bd_habitat.Cmd.CommandText = query35;
+                            bd_habitat.Cmd.CommandText = queryCreerCommentaire;
 
                             bd_habitat.AjouterParam("@combc_bc", bcidInt);
                             bd_habitat.AjouterParam("@combc_ligne", combc_ligne);
@@ -744,23 +742,23 @@ namespace Transfert_habitat
                         }
 
                         // supprimer tous les observations qui existent au niveau de observation_bon_commande correspondant au bon_commande bordereaux pour une éventuelle mise à jour pour les anciens bon de commandes dejà transférés
-                        string query36 = string.Format("DELETE FROM observation_bon_commande WHERE obsbc_bc = {0}", bonCommID);
-                        bd_habitat.Cmd.CommandText = query36;
+                        string querySupprObservations = string.Format("DELETE FROM observation_bon_commande WHERE obsbc_bc = {0}", bonCommID);
+                        bd_habitat.Cmd.CommandText = querySupprObservations;
                         bd_habitat.Cmd.ExecuteNonQuery();
 
                         Ecrire_journal(string.Format(@"- suppression observation_bon_commande => bon commande id: {0}, id origine: {1}", bonCommID, row["bc_id"]));
 
 
                         // remonter les observations de observation_bon_commande
-                        DataTable dt37 = new DataTable();
-                        string query37 = "SELECT * FROM observation_bon_commande " +
+                        DataTable dtObservations = new DataTable();
+                        string queryObservations = "SELECT * FROM observation_bon_commande " +
                                         string.Format("WHERE obsbc_bc = '{0}'", row["bc_id"]);
 
                         try
                         {
-                            bd_site_distant.Cmd.CommandText = query37;
+                            bd_site_distant.Cmd.CommandText = queryObservations;
                             bd_site_distant.DataAdapter.SelectCommand = bd_site_distant.Cmd;
-                            bd_site_distant.DataAdapter.Fill(dt37);
+                            bd_site_distant.DataAdapter.Fill(dtObservations);
                         }
                         catch (Exception ex)
                         {
@@ -768,17 +766,17 @@ namespace Transfert_habitat
                             throw ex;
                         }
 
-                        foreach (DataRow row2 in dt37.Rows)
+                        foreach (DataRow drObservation in dtObservations.Rows)
                         {
                             int bcidInt = bonCommID.Value;
-                            string obsbc_num = CheckNull(row2["obsbc_num"].ToString());
-                            string obsbc_libelle = CheckNull(row2["obsbc_libelle"].ToString());
+                            string obsbc_num = CheckNull(drObservation["obsbc_num"].ToString());
+                            string obsbc_libelle = CheckNull(drObservation["obsbc_libelle"].ToString());
 
-                            string query38 = "INSERT INTO observation_bon_commande " +
+                            string queryCreerObservation = "INSERT INTO observation_bon_commande " +
                                                 " (obsbc_bc, obsbc_num, obsbc_libelle) values" +
                                                 "(@obsbc_bc,@obsbc_num, @obsbc_libelle)";
 
-                            bd_habitat.Cmd.CommandText = query38;
+                            bd_habitat.Cmd.CommandText = queryCreerObservation;
 
                             bd_habitat.AjouterParam("@obsbc_bc", bcidInt);
                             bd_habitat.AjouterParam("@obsbc_num", obsbc_num);
