@@ -351,8 +351,8 @@ namespace Transfert_habitat
                     // On update, the references are reloaded by product ID from the central
                     // database. Any new reference is then added through CreerRefsArticle before
                     // the product row is updated.
-                    string lst_art_id = CheckNull(drArticle["art_id"].ToString());
-                    DataTable dtRefArticle = GetRefArticle(lst_art_id, bd_habitat);
+                    string art_id = CheckNull(drArticle["art_id"].ToString());
+                    DataTable dtRefArticle = GetRefArticle(art_id, bd_habitat);
 
                     art_auto = GetArtIDFromRef(dtRefArticle, bd_site_distant);
                     if (art_auto.HasValue)
@@ -567,34 +567,34 @@ namespace Transfert_habitat
                     else
                         art_id = drRefArt["ra_art"].ToString();
 
-                    string reqarticle = "SELECT * FROM ref_article WHERE ra_art = @ra_art ";
-                    DataTable dtArticle = new DataTable();
+                    string reqRefsArticle = "SELECT * FROM ref_article WHERE ra_art = @ra_art ";
+                    DataTable dtRefsArticle = new DataTable();
                     try
                     {
-                        bd_habitat.Cmd.CommandText = reqarticle;
+                        bd_habitat.Cmd.CommandText = reqRefsArticle;
                         bd_habitat.AjouterParam("@ra_art", art_id);
                         bd_habitat.DataAdapter.SelectCommand = bd_habitat.Cmd;
-                        bd_habitat.DataAdapter.Fill(dtArticle);
+                        bd_habitat.DataAdapter.Fill(dtRefsArticle);
                     }
                     catch (Exception ex)
                     {
                         statut_transfert = "Une erreur est survenue lors de la récupération des références de l'article Habitat ayant l'ID '" + art_id + "' dans la BD Habitat.\n" + ex.ToString();
                         throw ex;
                     }
-                    if (dtArticle == null || dtArticle.Rows.Count <= 0)
+                    if (dtRefsArticle == null || dtRefsArticle.Rows.Count <= 0)
                     {
                         statut_transfert = "Aucune référence n'a été trouvée pour l'article Habitat ayant l'ID '" + art_id + "' dans la BD Habitat.";
                         throw new Exception(statut_transfert);
                     }
 
-                    int? article_auto = GetArtIDFromRef(dtArticle, bd_site_distant);
+                    int? article_auto = GetArtIDFromRef(dtRefsArticle, bd_site_distant);
                     if (article_auto.HasValue)
                     {
-                        CreerRefsArticle(article_auto.Value, dtArticle, bd_site_distant);
+                        CreerRefsArticle(article_auto.Value, dtRefsArticle, bd_site_distant);
                     }
                     else
                     {
-                        statut_transfert = "ERREUR. " + string.Format("Impossible de récupérer l'ID de l'article Habitat ayant la référence '{0}' ", dtArticle.Rows[0]["ra_ref"]) + "dans la societe fille n° " + num_cli + " lors de la mise à jour des articles.";
+                        statut_transfert = "ERREUR. " + string.Format("Impossible de récupérer l'ID de l'article Habitat ayant la référence '{0}' ", dtRefsArticle.Rows[0]["ra_ref"]) + "dans la societe fille n° " + num_cli + " lors de la mise à jour des articles.";
                         throw new Exception(statut_transfert);
                     }
 

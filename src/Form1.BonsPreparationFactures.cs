@@ -191,10 +191,10 @@ namespace Transfert_habitat
 
 
                             // vérifier s'il existe déjà le bon de préparation
-                            var v = (dtCreateBP != null && dtCreateBP.Rows.Count > 0);
+                            var bp_existe = (dtCreateBP != null && dtCreateBP.Rows.Count > 0);
 
                             // crée le bon de préparation s'il n'existe pas déjà.
-                            if (!v)
+                            if (!bp_existe)
                             {
                                 // créer bon de prépration
                                 string createBP = "INSERT INTO bon_preparation (bp_bon_commande, bp_id, bp_etat, bp_date, bp_date_valid, bp_reliquat) values (@bp_bon_commande, @bp_id, @bp_etat, @bp_date, @bp_date_valid, @bp_reliquat)";
@@ -335,10 +335,10 @@ namespace Transfert_habitat
 
 
                         // si la facture revendeur n'existe pas alors la créer
-                        var v = (dt_fact_achat != null && dt_fact_achat.Rows.Count > 0);
+                        var facture_existe = (dt_fact_achat != null && dt_fact_achat.Rows.Count > 0);
                         // Existing invoices are neither updated nor given new lines; only missing
                         // ones are created.
-                        if (!v)
+                        if (!facture_existe)
                         {
                             // Récupérer le 1er fa_id disponible
                             int fa_id = GetFactureAchatID(bd_site_distant);

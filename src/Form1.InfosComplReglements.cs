@@ -394,27 +394,27 @@ namespace Transfert_habitat
                                 bd_habitat.Cmd.ExecuteNonQuery();
 
                                 //Suppression des bons de livraison crée en relation avec le bon de commande
-                                DataTable dt2 = new DataTable();
-                                string sql2 = "SELECT * FROM bon_livraison_commande where blc_bon_commande = @bc";
-                                bd_habitat.Cmd.CommandText = sql2;
+                                DataTable dtBonsLivraison = new DataTable();
+                                string sqlBonsLivraison = "SELECT * FROM bon_livraison_commande where blc_bon_commande = @bc";
+                                bd_habitat.Cmd.CommandText = sqlBonsLivraison;
                                 bd_habitat.AjouterParam("@bc", drClientClientInfo["cci_bc"]);
                                 bd_habitat.DataAdapter.SelectCommand = bd_habitat.Cmd;
-                                bd_habitat.DataAdapter.Fill(dt2);
+                                bd_habitat.DataAdapter.Fill(dtBonsLivraison);
 
-                                for (int i = 0; i < dt2.Rows.Count; i++)
+                                for (int i = 0; i < dtBonsLivraison.Rows.Count; i++)
                                 {
-                                    DataRow dr2 = dt2.Rows[i];
+                                    DataRow drBonLivraison = dtBonsLivraison.Rows[i];
 
                                     // A delivery slip is deleted only when blc_etat is empty,
                                     // DBNull or the literal text "NULL". A slip with any other
                                     // state is kept, and the user is only warned.
-                                    if (!string.IsNullOrEmpty(dr2["blc_etat"].ToString()) && dr2["blc_etat"].ToString() != "NULL")
+                                    if (!string.IsNullOrEmpty(drBonLivraison["blc_etat"].ToString()) && drBonLivraison["blc_etat"].ToString() != "NULL")
                                     {
                                         //On affiche un message d'alerte si le bon de livraison comporte un état
                                         string message = "Lors de la remontée des informations des bons de commande du site client " + num_cli + " vers Habitat, le bon " +
                                         string.Format("de commande n° {0} du site client semble être annulé. Cela doit automatiquement supprimer les bons ", drBc["bc_id"]) +
                                         "de livraison lié à ce bon de commande dans la BD Habitat SI aucun état n'est spécifié pour ce bon de livraison.\nCependant, " +
-                                            "le bon de livraison n° " + dr2["blc_id"] + " du site client n° " + num_cli + " comporte un état et ne pourra donc pas être supprimé.";
+                                            "le bon de livraison n° " + drBonLivraison["blc_id"] + " du site client n° " + num_cli + " comporte un état et ne pourra donc pas être supprimé.";
 
                                         // The warning runs on a separate task so that the transfer
                                         // loop does not wait for the user to click OK. The message
@@ -431,7 +431,7 @@ namespace Transfert_habitat
                                         // slips carrying a state are left untouched in the same
                                         // pass.
                                         bd_habitat.Cmd.CommandText = "delete from bon_livraison_commande where blc_id = @blc_id";
-                                        bd_habitat.AjouterParam("@blc_id", dr2["blc_id"]);
+                                        bd_habitat.AjouterParam("@blc_id", drBonLivraison["blc_id"]);
 
                                         bd_habitat.Cmd.ExecuteNonQuery();
                                     }

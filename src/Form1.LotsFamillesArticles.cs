@@ -16,17 +16,17 @@ namespace Transfert_habitat
             try
             {
                 Ecrire_journal("-------Debut Creer Elems lots---------");
-                DateTime da1 = DernierTransfert_Habitat;
+                DateTime dateJournal = DernierTransfert_Habitat;
                 // The ten-minute overlap re-reads journal entries stamped just before the last
                 // transfer time. Those rows are sent again; CreerElemLot inserts only the bundle
                 // lines that are not there yet.
-                da1 = da1.AddMinutes(-10);
+                dateJournal = dateJournal.AddMinutes(-10);
 
-                string sqlArticles = "SELECT * FROM elem_lot a WHERE el_lot in (SELECT jel_lot FROM j_elem_lot j WHERE j.j_date > @j_date)";
+                string sqlElemsLots = "SELECT * FROM elem_lot a WHERE el_lot in (SELECT jel_lot FROM j_elem_lot j WHERE j.j_date > @j_date)";
                 DataTable dtElemsLots = new DataTable();
-                using (SqlDataAdapter da = new SqlDataAdapter(sqlArticles, sqlConnexion_Orsa))
+                using (SqlDataAdapter da = new SqlDataAdapter(sqlElemsLots, sqlConnexion_Orsa))
                 {
-                    da.SelectCommand.Parameters.AddWithValue("@j_date", da1);
+                    da.SelectCommand.Parameters.AddWithValue("@j_date", dateJournal);
                     da.Fill(dtElemsLots);
                 }
 
@@ -114,8 +114,8 @@ namespace Transfert_habitat
             try
             {
                 Ecrire_journal("------- DEBUT UPDATE Elems Lots --------- ");
-                DateTime da1 = DernierTransfert_Habitat;
-                da1 = da1.AddMinutes(-10);
+                DateTime dateJournal = DernierTransfert_Habitat;
+                dateJournal = dateJournal.AddMinutes(-10);
 
                 // Only journal entries of type 'U' are taken, oldest first so the latest values
                 // are applied last, and their column values are sent as they appear in the journal.
@@ -124,7 +124,7 @@ namespace Transfert_habitat
                 DataTable dtJournal = new DataTable();
                 using (SqlDataAdapter da = new SqlDataAdapter(sqlChecklot, connexionHabitat))
                 {
-                    da.SelectCommand.Parameters.AddWithValue("@j_date", da1);
+                    da.SelectCommand.Parameters.AddWithValue("@j_date", dateJournal);
                     da.Fill(dtJournal);
                 }
 
@@ -251,9 +251,9 @@ namespace Transfert_habitat
             {
                 // The count on the site decides the path: 0 means INSERT, anything else means
                 // UPDATE by fam_id.
-                string sqlArticle = string.Format("SELECT COUNT(*) FROM famille WHERE fam_id = {0}", drFamille["fam_id"]);
-                bd_site_distant.Cmd.CommandText = sqlArticle;
-                int nb_article = Convert.ToInt32(bd_site_distant.Cmd.ExecuteScalar());
+                string sqlNbFamille = string.Format("SELECT COUNT(*) FROM famille WHERE fam_id = {0}", drFamille["fam_id"]);
+                bd_site_distant.Cmd.CommandText = sqlNbFamille;
+                int nb_famille = Convert.ToInt32(bd_site_distant.Cmd.ExecuteScalar());
                 string journal;
 
                 // Each account number is added to plan_comptable before the family row is written.
@@ -281,7 +281,7 @@ namespace Transfert_habitat
                 }
 
                 journal = "";
-                if (nb_article == 0)
+                if (nb_famille == 0)
                 {
                     // création famille
                     string sqlInsertFam = " INSERT INTO famille (fam_id,fam_libelle,fam_groupe,fam_poste_produit,fam_poste_charge,fam_stat,fam_compte_societe,fam_majoration_pourc,fam_majoration_unitaire,fam_commission_vendeur,fam_remise_caisse,fam_commission_pet,fam_releve_pet,fam_remise_possible,fam_actif,fam_tva_defaut)  values (@fam_id, @fam_libelle, @fam_groupe, @fam_poste_produit,@fam_poste_charge,@fam_stat,@fam_compte_societe,@fam_majoration_pourc,@fam_majoration_unitaire,@fam_commission_vendeur,@fam_remise_caisse, @fam_commission_pet,@fam_releve_pet, @fam_remise_possible, @fam_actif, @fam_tva_defaut) ";
@@ -380,8 +380,8 @@ namespace Transfert_habitat
 
                     // Zero rows on the site means the sub-family is created; otherwise it is
                     // updated by soufam_id.
-                    string sqlSousFamiltTemp = string.Format("SELECT COUNT(*) FROM sous_famille WHERE soufam_id = {0}", drSousFamille["soufam_id"]);
-                    bd_site_distant.Cmd.CommandText = sqlSousFamiltTemp;
+                    string sqlNbSousFamille = string.Format("SELECT COUNT(*) FROM sous_famille WHERE soufam_id = {0}", drSousFamille["soufam_id"]);
+                    bd_site_distant.Cmd.CommandText = sqlNbSousFamille;
                     int nb_sous_famille = Convert.ToInt32(bd_site_distant.Cmd.ExecuteScalar());
                     string journal = "";
 

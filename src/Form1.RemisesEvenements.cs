@@ -27,12 +27,12 @@ namespace Transfert_habitat
         private int? CorrespondanceArtID(string ra_article, ClassBD bd_article_a_trouver, ClassBD bd_site_avec_article)
         {
             string requete;
-            string bd;
+            string ra_art;
             string ra_ref = "";
             try
             {
                 ra_ref = "";
-                bd = "";
+                ra_art = "";
 
                 // This finds the manufacturer reference of the article on the site that holds it.
                 // The same reference is then looked up in the other database.
@@ -52,16 +52,16 @@ namespace Transfert_habitat
                 bd_article_a_trouver.AjouterParam("@ra_ref", ra_ref);
                 // With several articles sharing the reference, ExecuteScalar keeps only the first
                 // column of the first row the server returns.
-                bd = Convert.ToString(bd_article_a_trouver.Cmd.ExecuteScalar());
+                ra_art = Convert.ToString(bd_article_a_trouver.Cmd.ExecuteScalar());
 
                 // Null means either no match or an error in the catch below. Callers cannot tell
                 // the two apart from the return value.
-                if (string.IsNullOrEmpty(bd))
+                if (string.IsNullOrEmpty(ra_art))
                 {
                     return null;
                 }
 
-                return Convert.ToInt32(bd);
+                return Convert.ToInt32(ra_art);
             }
             catch (Exception ex)
             {
@@ -82,12 +82,12 @@ namespace Transfert_habitat
                 // returns 42.
                 string requete = @"SELECT MAX(fa_id) + 1 from facture_achat ";
                 bd.Cmd.CommandText = requete;
-                string bd_id = Convert.ToString(bd.Cmd.ExecuteScalar());
-                if(string.IsNullOrEmpty(bd_id))
+                string fa_id_new = Convert.ToString(bd.Cmd.ExecuteScalar());
+                if(string.IsNullOrEmpty(fa_id_new))
                 {
                     return 1;
                 }
-                return Convert.ToInt32(bd_id);
+                return Convert.ToInt32(fa_id_new);
             }
             catch (Exception ex)
             {
@@ -189,7 +189,7 @@ namespace Transfert_habitat
                 {
                     return null;
                 }
-                List<DataRow> lignes_resultark = dt_mpvc.AsEnumerable().ToList();
+                List<DataRow> lignes_resultat = dt_mpvc.AsEnumerable().ToList();
 
                 // Duplicate warnings appear only on the first call after the flag is set. The flag
                 // is cleared just below, so later articles in the same run don't repeat the
@@ -197,7 +197,7 @@ namespace Transfert_habitat
                 if (afficher_message_plusieurs_majorations == true)
                 {
                     //regarde si il y a plusieurs majorations pour la même famille
-                    List<short?> mpvc_fam = lignes_resultark.Select(dr => dr.Field<short?>("mpvc_fam")).Where(mpvcFam => mpvcFam != null)
+                    List<short?> mpvc_fam = lignes_resultat.Select(dr => dr.Field<short?>("mpvc_fam")).Where(mpvcFam => mpvcFam != null)
                         .GroupBy(mpvcFam => mpvcFam).Where(g => g.Count() > 1).Select(g => g.Key).ToList();
 
                     if (mpvc_fam.Any())
@@ -217,7 +217,7 @@ namespace Transfert_habitat
                     }
 
                     //regarde si il y a plusieurs majorations pour le même article
-                    List<int?> mpvc_art = lignes_resultark.Select(dr => dr.Field<int?>("mpvc_art")).Where(mpvcArt => mpvcArt != null)
+                    List<int?> mpvc_art = lignes_resultat.Select(dr => dr.Field<int?>("mpvc_art")).Where(mpvcArt => mpvcArt != null)
                         .GroupBy(mpvcArt => mpvcArt).Where(g => g.Count() > 1).Select(g => g.Key).ToList();
 
                     if (mpvc_art.Any())
@@ -241,9 +241,9 @@ namespace Transfert_habitat
                 // The flag is cleared even when no duplicate was found, so the check happens once
                 // per setting of the flag.
                 afficher_message_plusieurs_majorations = false;
-                for (int i = 0; i < lignes_resultark.Count(); i++)
+                for (int i = 0; i < lignes_resultat.Count(); i++)
                 {
-                    DataRow ligne = lignes_resultark.ElementAt(i);
+                    DataRow ligne = lignes_resultat.ElementAt(i);
                     string rc_debut = ligne["mpvc_debut"].ToString();
                     string rc_fin = ligne["mpvc_fin"].ToString();
 
@@ -681,18 +681,18 @@ namespace Transfert_habitat
             if (Convert.ToInt32(numericUpDown_timer.Value) > 0)
             {
                 //nombre de minuutes entered * 1000 milliseconds * 60 seconds in a minute
-                int minutes = Convert.ToInt32(numericUpDown_timer.Value * 1000 * 60);
+                int millisecondes = Convert.ToInt32(numericUpDown_timer.Value * 1000 * 60);
                 // Timer.Interval must be positive. A tiny fractional number of minutes can round
                 // to 0 ms here, so the timer is switched off instead. For example, 5 minutes gives
                 // 5 × 1000 × 60 = 300000 ms.
-                if (minutes <= 0)
+                if (millisecondes <= 0)
                 {
                     timer1.Enabled = false;
                     return;
                 }
 
                 timer1.Enabled = true;
-                timer1.Interval = minutes;
+                timer1.Interval = millisecondes;
             }
             else
             {

@@ -45,9 +45,9 @@ namespace Transfert_habitat {
                     statut_transfert = "Une erreur est survenue lors de la récupération des Sav Pose du site distant n° " + num_cli + ".\n" + ex.ToString();
                     throw ex;
                 }
-                int a = 0;
+                int i_sav_pose = 0;
                 foreach (DataRow drSpSiteDistant in DtSavPoseSiteDistant.Rows) {
-                    a++;
+                    i_sav_pose++;
 
                     // client_client_info maps a shop order number (cci_bc_origine) to the central
                     // order number (cci_bc) for this client. When no mapping row exists, the item
@@ -57,7 +57,7 @@ namespace Transfert_habitat {
                     string bc_new = null;
                     DataTable DtBonCommandeHabitat = new DataTable();
                     DataRow drBonCommande = null;
-                    bool b_cgsco_ok = false;
+                    bool b_cci_exists = false;
 
                     try {
                         bd_habitat.Cmd.CommandText = cmdClientClientInfo;
@@ -73,16 +73,16 @@ namespace Transfert_habitat {
 
                     if (DtBonCommandeHabitat != null && DtBonCommandeHabitat.Rows.Count > 0) {
                         drBonCommande = DtBonCommandeHabitat.Rows[0];
-                        b_cgsco_ok = true;
+                        b_cci_exists = true;
                     }
                     else {
-                        b_cgsco_ok = false;
+                        b_cci_exists = false;
                     }
 
                     // With a mapping, bc_new is the central order number. Without one it falls
                     // back to the shop's sp_bon_commande_ancien, and it is then used only in log
                     // and error text.
-                    if (b_cgsco_ok)
+                    if (b_cci_exists)
                         bc_new = Convert.ToString(drBonCommande["cci_bc"]);
                     else
                         bc_new = Convert.ToString(drSpSiteDistant["sp_bon_commande_ancien"]);
@@ -91,7 +91,7 @@ namespace Transfert_habitat {
                     // sp_bon_commande_ancien. When a mapping exists, it also requires the central
                     // order number to match, or to be empty: an item copied before its mapping was
                     // added has none, and is not inserted a second time.
-                    if (b_cgsco_ok) {
+                    if (b_cci_exists) {
                         string cmdSavPoseHabitat = "SELECT * FROM sav_pose WHERE sp_client = @sp_client and (sp_bon_commande  = @sp_bon_commande or sp_bon_commande is null) AND sp_bon_commande_ancien = @sp_bon_commande_ancien";
                         bd_habitat.Cmd.CommandText = cmdSavPoseHabitat;
                         bd_habitat.AjouterParam("@sp_client", num_cli);
@@ -182,7 +182,7 @@ namespace Transfert_habitat {
                         bd_habitat.AjouterParam("@sp_poseur_1", DBNull.Value);
                         bd_habitat.AjouterParam("@sp_poseur_2", DBNull.Value);
                         bd_habitat.AjouterParam("@sp_etat_dossier", DBNull.Value);
-                        if (b_cgsco_ok)
+                        if (b_cci_exists)
                             bd_habitat.AjouterParam("@sp_bon_commande", bc_new);
                         else
                             bd_habitat.AjouterParam("@sp_bon_commande", DBNull.Value);
@@ -201,7 +201,7 @@ namespace Transfert_habitat {
                         // ordering person (cci_personne).
                         string sp_client_livre_new = "";
 
-                        if (b_cgsco_ok) {
+                        if (b_cci_exists) {
                             DataTable DtInfoBonCommandeHabitat = new DataTable();
                             DataRow drInfoBonCommande = null;
                             string cmdInfoBonCommande = "SELECT * FROM info_compl_bon_commande_habitat WHERE icbc_bon = @icbc_bon";
@@ -296,7 +296,7 @@ namespace Transfert_habitat {
                         // Progress is a whole percentage of the rows read from the shop. Example:
                         // item 3 of 8 gives 3 * 100 / 8 = 37. It is reported only after an insert,
                         // so skipped items leave the bar behind.
-                        backgroundWorker1.ReportProgress(a * 100 / DtSavPoseSiteDistant.Rows.Count, drSiteDistant["ct_libelle"].ToString());
+                        backgroundWorker1.ReportProgress(i_sav_pose * 100 / DtSavPoseSiteDistant.Rows.Count, drSiteDistant["ct_libelle"].ToString());
                     }
                 }
 
@@ -347,9 +347,9 @@ namespace Transfert_habitat {
                     statut_transfert = "Une erreur est survenue lors de la récupération des Sav Pose du client n° " + num_cli + " dans la BD Habitat.\n" + ex.ToString();
                     throw ex;
                 }
-                int a = 0;
+                int i_sav_pose = 0;
                 foreach (DataRow drSpHabitat in DtSavPoseHabitat.Rows) {
-                    a++;
+                    i_sav_pose++;
                     try {
                         //cherche num_BC_ANCIEN (id sav pose du site distant) sur bd du site distant
                         string cmdSpSiteDistant = "SELECT * FROM sav_pose WHERE sp_id  = @sp_id";
@@ -389,7 +389,7 @@ namespace Transfert_habitat {
 
                     // Example of the integer percentage: 1 of 3 items gives 33, and 3 of 3 gives
                     // 100.
-                    backgroundWorker1.ReportProgress(a * 100 / DtSavPoseHabitat.Rows.Count, drSiteDistant["ct_libelle"].ToString());
+                    backgroundWorker1.ReportProgress(i_sav_pose * 100 / DtSavPoseHabitat.Rows.Count, drSiteDistant["ct_libelle"].ToString());
                 }
 
                 Ecrire_journal("-------FIN redescendre sav poses OK " + bd_habitat.ConnSql.Database + " ---------");

@@ -774,58 +774,56 @@ namespace Transfert_habitat
                         //le compte SFam_Poste_Charge doit toujours être renseigné. Lors des inserts de famille MIBENIX par ex. le plan comptable n'est pas généré systématiquement d'où l'erreur DE1, on force donc la création du plan comptable avant de procéder à l'insert des familles
                         if (!string.IsNullOrEmpty(drFamille["fam_poste_charge"].ToString()))
                         {
-                            bool isPlanComptableExist100 = true;
-                            String sqlpc100 = "INSERT INTO plan_comptable(pc_poste, pc_intitule, pc_actif) " +
+                            bool isPlanComptableChargeNotExist = true;
+                            String sqlPcCharge = "INSERT INTO plan_comptable(pc_poste, pc_intitule, pc_actif) " +
                                                 "values (@pc_poste, @pc_intitule, NULL)";
-                            string sqlVerifPC100 = "SELECT * FROM plan_comptable WHERE pc_poste = @pc_poste";
-                            DataTable dtPC100 = new DataTable();
-                            using (SqlDataAdapter da = new SqlDataAdapter(sqlVerifPC100, sqlConn_Habitat))
+                            string sqlVerifPcCharge = "SELECT * FROM plan_comptable WHERE pc_poste = @pc_poste";
+                            DataTable dtPcCharge = new DataTable();
+                            using (SqlDataAdapter da = new SqlDataAdapter(sqlVerifPcCharge, sqlConn_Habitat))
                             {
                                 da.SelectCommand.Parameters.AddWithValue("@pc_poste", drFamille["fam_poste_charge"].ToString());
-                                da.Fill(dtPC100);
+                                da.Fill(dtPcCharge);
                             }
-                            // The flag name is the reverse of its meaning: true means the account
-                            // is missing and has to be inserted.
-                            if (dtPC100.Rows.Count > 0)
+                            if (dtPcCharge.Rows.Count > 0)
                             {
-                                isPlanComptableExist100 = false;
+                                isPlanComptableChargeNotExist = false;
                             }
-                            if (isPlanComptableExist100)
+                            if (isPlanComptableChargeNotExist)
                             {
-                                using (SqlCommand cmdPc100 = new SqlCommand(sqlpc100, sqlConn_Habitat))
+                                using (SqlCommand cmdPcCharge = new SqlCommand(sqlPcCharge, sqlConn_Habitat))
                                 {
-                                    cmdPc100.CommandType = CommandType.Text;
-                                    cmdPc100.Parameters.AddWithValue("@pc_poste", drFamille["fam_poste_charge"].ToString());
-                                    cmdPc100.Parameters.AddWithValue("@pc_intitule", drFamille["fam_libelle"].ToString());
-                                    cmdPc100.ExecuteNonQuery();
+                                    cmdPcCharge.CommandType = CommandType.Text;
+                                    cmdPcCharge.Parameters.AddWithValue("@pc_poste", drFamille["fam_poste_charge"].ToString());
+                                    cmdPcCharge.Parameters.AddWithValue("@pc_intitule", drFamille["fam_libelle"].ToString());
+                                    cmdPcCharge.ExecuteNonQuery();
                                     Ecrire_journal("- creation plan comptable avec fam_poste_charge: " + drFamille["fam_poste_charge"] + ", famille: " + drFamille["fam_libelle"]);
                                 }
                             }
                         }
                         if (!string.IsNullOrEmpty(drFamille["fam_poste_produit"].ToString()))
                         {
-                            bool isPlanComptableExist101 = true;
-                            String sqlpc101 = "INSERT INTO plan_comptable(pc_poste, pc_intitule, pc_actif) " +
+                            bool isPlanComptableProduitNotExist = true;
+                            String sqlPcProduit = "INSERT INTO plan_comptable(pc_poste, pc_intitule, pc_actif) " +
                                                 "values (@pc_poste, @pc_intitule, NULL)";
-                            string sqlVerifPC101 = "SELECT * FROM plan_comptable WHERE pc_poste = @pc_poste";
-                            DataTable dtPC101 = new DataTable();
-                            using (SqlDataAdapter da = new SqlDataAdapter(sqlVerifPC101, sqlConn_Habitat))
+                            string sqlVerifPcProduit = "SELECT * FROM plan_comptable WHERE pc_poste = @pc_poste";
+                            DataTable dtPcProduit = new DataTable();
+                            using (SqlDataAdapter da = new SqlDataAdapter(sqlVerifPcProduit, sqlConn_Habitat))
                             {
                                 da.SelectCommand.Parameters.AddWithValue("@pc_poste", drFamille["fam_poste_produit"].ToString());
-                                da.Fill(dtPC101);
+                                da.Fill(dtPcProduit);
                             }
-                            if (dtPC101.Rows.Count > 0)
+                            if (dtPcProduit.Rows.Count > 0)
                             {
-                                isPlanComptableExist101 = false;
+                                isPlanComptableProduitNotExist = false;
                             }
-                            if (isPlanComptableExist101)
+                            if (isPlanComptableProduitNotExist)
                             {
-                                using (SqlCommand cmdPc101 = new SqlCommand(sqlpc101, sqlConn_Habitat))
+                                using (SqlCommand cmdPcProduit = new SqlCommand(sqlPcProduit, sqlConn_Habitat))
                                 {
-                                    cmdPc101.CommandType = CommandType.Text;
-                                    cmdPc101.Parameters.AddWithValue("@pc_poste", drFamille["fam_poste_produit"].ToString());
-                                    cmdPc101.Parameters.AddWithValue("@pc_intitule", drFamille["fam_libelle"].ToString());
-                                    cmdPc101.ExecuteNonQuery();
+                                    cmdPcProduit.CommandType = CommandType.Text;
+                                    cmdPcProduit.Parameters.AddWithValue("@pc_poste", drFamille["fam_poste_produit"].ToString());
+                                    cmdPcProduit.Parameters.AddWithValue("@pc_intitule", drFamille["fam_libelle"].ToString());
+                                    cmdPcProduit.ExecuteNonQuery();
                                     Ecrire_journal("- creation plan comptable avec fam_poste_produit: " + drFamille["fam_poste_produit"] + ", famille: " + drFamille["fam_libelle"]);
                                 }
                             }
@@ -847,13 +845,13 @@ namespace Transfert_habitat
 
                         bool isFamilleNotExist = true;
                         string sqlVerifFamille = "SELECT * FROM famille WHERE fam_id = @fam_id";
-                        DataTable dtFamille101 = new DataTable();
+                        DataTable dtFamilleExiste = new DataTable();
                         using (SqlDataAdapter da = new SqlDataAdapter(sqlVerifFamille, sqlConn_Habitat))
                         {
                             da.SelectCommand.Parameters.AddWithValue("@fam_id", drFamille["fam_id"].ToString());
-                            da.Fill(dtFamille101);
+                            da.Fill(dtFamilleExiste);
                         }
-                        if (dtFamille101.Rows.Count > 0)
+                        if (dtFamilleExiste.Rows.Count > 0)
                         {
                             isFamilleNotExist = false;
                         }
